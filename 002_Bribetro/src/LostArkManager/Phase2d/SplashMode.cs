@@ -1,0 +1,12 @@
+/*
+ * Names the three splash screen modes, with their integer values pinned explicitly.
+ */
+namespace Bribetro.LostArkManager.Phase2d
+{
+    internal enum SplashMode
+    {
+        Art=0,
+        Status=1,
+        Update=2
+    }
+}
