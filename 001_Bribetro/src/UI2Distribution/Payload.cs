@@ -179,7 +179,8 @@ namespace Bribetro.UI2Distribution
             // Each directory is pinned once per instance; the cache stops a repeated Verify walk
             // from opening duplicate handles.
             path = Path.GetFullPath(path); if (directories.Contains(path)) return;
-            string parent = Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar));
+            // The walk stops at the file-system root, where Mono on Linux would be left with "".
+            string parent = path == Path.GetPathRoot(path) ? null : Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar));
             if (!string.IsNullOrEmpty(parent) && !string.Equals(parent, path, StringComparison.OrdinalIgnoreCase)) EnsureDirectory(parent);
             if (!Exists(path)) Directory.CreateDirectory(path);
             // 0x02000000 is backup semantics, needed to open a directory handle, and 0x00200000
@@ -360,9 +361,9 @@ namespace Bribetro.UI2Distribution
         internal static int StageAfter(SelfUpdateStep completed)
         {
             // Maps the last completed step to the row shown as current; 3 marks every row as done.
-            if (completed < SelfUpdateStep.PointerCommitted) return 0;
-            if (completed < SelfUpdateStep.NewVersionStarted) return 1;
-            return completed < SelfUpdateStep.ActivationProofExists ? 2 : 3;
+            if (completed < SelfUpdateStep.Replaced) return 0;
+            if (completed < SelfUpdateStep.TargetStarted) return 1;
+            return completed < SelfUpdateStep.ConfirmationObserved ? 2 : 3;
         }
 
         UpdateProgressWindow(string version)

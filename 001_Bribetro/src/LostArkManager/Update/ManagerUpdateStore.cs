@@ -259,7 +259,7 @@ namespace Bribetro.LostArkManager.Update
     }
 
     // 启动 manifest 层。失败是 unavailable。
-    internal sealed class ManagerUpdateService
+    internal sealed partial class ManagerUpdateService
     {
         private readonly IManagerManifestV1Transport transport;
         private readonly ManagerUpdateRsaPublicKey publicKey;

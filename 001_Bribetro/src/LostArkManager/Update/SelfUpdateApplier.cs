@@ -10,9 +10,8 @@ namespace Bribetro.LostArkManager.Update
     /// Helper side of the self-update: runs inside the freshly downloaded executable, takes over
     /// the issued ticket, swaps it into the target path and waits for the new copy to confirm.
     /// </summary>
-    internal static class SelfUpdateApplier
+    internal static partial class SelfUpdateApplier
     {
-        internal const string Switch = "--apply-update";
         /// <summary>
         /// Every early exit before the ticket is marked Consumed goes through Release, so the
         /// ticket is dropped and the old version can be restarted; after Consumed the ticket stays
@@ -245,100 +244,6 @@ namespace Bribetro.LostArkManager.Update
             result.Reason = "confirmation-timeout";
             return result;
         }
-        // 顺序固定：先删 .old，再清空待定目录，票据最后删除，因为它同时是"已确认、可清理"的凭证；
-        // 有残留时票据保留。
-        internal static SelfUpdateCleanupResult CleanupConfirmedTransaction(SelfUpdatePaths paths, string targetPath, SelfUpdateTestHooks hooks)
-        {
-            // Remaining collects every path still on disk; Leftovers mirrors its count.
-            SelfUpdateCleanupResult result = new SelfUpdateCleanupResult();
-            if (!string.IsNullOrEmpty(targetPath))
-            {
-                string moved = targetPath + ".old";
-                if (File.Exists(moved) && !TryDelete(moved, hooks)) { result.Remaining.Add(moved); }
-            }
-            result.Remaining.AddRange(TryDeleteTree(paths.PendingRoot, hooks));
-            result.Leftovers = result.Remaining.Count;
-            if (result.Leftovers != 0) { return result; }
-            try
-            {
-                SelfUpdateTicketStore.Delete(paths);
-                result.TicketDeleted = !File.Exists(paths.TicketPath);
-            }
-            catch (IOException) { result.TicketDeleted = false; }
-            catch (UnauthorizedAccessException) { result.TicketDeleted = false; }
-            if (!result.TicketDeleted)
-            {
-                result.Remaining.Add(paths.TicketPath);
-                result.Leftovers = result.Remaining.Count;
-            }
-            return result;
-        }
-        /// <summary>
-        /// Returns the paths it could not delete; the root directory itself is removed only when
-        /// every file went, and an unlistable root counts as one leftover.
-        /// </summary>
-        private static System.Collections.Generic.List<string> TryDeleteTree(string root, SelfUpdateTestHooks hooks)
-        {
-            System.Collections.Generic.List<string> left = new System.Collections.Generic.List<string>();
-            if (!Directory.Exists(root)) { return left; }
-            string[] files;
-            try { files = Directory.GetFiles(root, "*", SearchOption.AllDirectories); }
-            catch (IOException) { left.Add(root); return left; }
-            catch (UnauthorizedAccessException) { left.Add(root); return left; }
-            for (int i = 0; i < files.Length; i++)
-            {
-                if (!TryDelete(files[i], hooks)) { left.Add(files[i]); }
-            }
-            if (left.Count == 0)
-            {
-                try { Directory.Delete(root, true); }
-                catch (IOException) { left.Add(root); }
-                catch (UnauthorizedAccessException) { left.Add(root); }
-            }
-            return left;
-        }
-        internal static bool TryDelete(string path) { return TryDelete(path, null); }
-        /// <summary>
-        /// Success means the path no longer exists afterwards, so an empty path or a file that is
-        /// already gone counts as deleted.
-        /// </summary>
-        internal static bool TryDelete(string path, SelfUpdateTestHooks hooks)
-        {
-            if (string.IsNullOrEmpty(path)) { return true; }
-            if (hooks != null && hooks.BlockDelete != null && hooks.BlockDelete(Path.GetFullPath(path))) { return false; }
-            try
-            {
-                if (File.Exists(path)) { File.Delete(path); }
-                return !File.Exists(path);
-            }
-            catch (IOException) { return false; }
-            catch (UnauthorizedAccessException) { return false; }
-        }
-        /// <summary>
-        /// WriteThrough plus Flush(true) pushes the staged bytes to disk before they are hashed and
-        /// swapped in, so a power loss cannot leave a half-written file behind File.Replace.
-        /// </summary>
-        private static void CopyWithFlush(string source, string destination)
-        {
-            using (FileStream input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
-            using (FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough))
-            {
-                byte[] buffer = new byte[65536];
-                int n;
-                while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { output.Write(buffer, 0, n); }
-                output.Flush(true);
-            }
-        }
-        /// <summary>
-        /// Returns null instead of throwing so callers can compare against the ticket digest; null
-        /// never equals a stored digest.
-        /// </summary>
-        private static string SafeDigest(string path)
-        {
-            try { return SelfUpdateAtomicFile.Sha256OfFile(path); }
-            catch (IOException) { return null; }
-            catch (UnauthorizedAccessException) { return null; }
-        }
         /// <summary>
         /// The test hook is called without a catch so a test can abort at any step; the progress
         /// callback's exceptions are swallowed so UI code cannot break the update.
@@ -391,34 +296,6 @@ namespace Bribetro.LostArkManager.Update
             }
             catch (IOException e) { result.Trace.Add("release-ticket-failed:" + e.Message); }
             catch (UnauthorizedAccessException e) { result.Trace.Add("release-ticket-denied:" + e.Message); }
-        }
-        private static SelfUpdateApplyResult Refuse(SelfUpdateApplyResult result, string reason)
-        {
-            result.Outcome = SelfUpdateApplyOutcome.Refused;
-            result.Reason = reason;
-            return result;
-        }
-        private static SelfUpdateApplyResult Fail(SelfUpdateApplyResult result, SelfUpdateApplyOutcome outcome, string reason)
-        {
-            result.Outcome = outcome;
-            result.Reason = reason;
-            return result;
-        }
-        /// <summary>
-        /// One-line summary with flags as 0/1 and invariant number formatting, e.g. "Refused
-        /// ticket-expired lastStep=... consumed=0 ...".
-        /// </summary>
-        internal static string Describe(SelfUpdateApplyResult result)
-        {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            sb.Append(result.Outcome.ToString()).Append(' ').Append(result.Reason);
-            sb.Append(" lastStep=").Append(result.LastStep.ToString());
-            sb.Append(" consumed=").Append(result.TicketConsumed ? "1" : "0");
-            sb.Append(" replaced=").Append(result.TargetReplaced ? "1" : "0");
-            sb.Append(" rolledBack=").Append(result.RolledBack ? "1" : "0");
-            sb.Append(" pendingLeftovers=").Append(result.PendingLeftovers.ToString(CultureInfo.InvariantCulture));
-            sb.Append(" cleanupComplete=").Append(result.CleanupComplete ? "1" : "0");
-            return sb.ToString();
         }
     }
 }

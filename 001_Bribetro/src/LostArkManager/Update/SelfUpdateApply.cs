@@ -5,20 +5,6 @@ using System.Security.Principal;
 
 namespace Bribetro.LostArkManager.Update
 {
-    internal sealed class SelfUpdateCleanupResult
-    {
-        internal int Leftovers;
-        internal bool TicketDeleted;
-
-        // 零残留且 ticket 已删除才算清理完成。
-        internal bool Complete
-        {
-            get { return Leftovers == 0 && TicketDeleted; }
-        }
-
-        internal readonly List<string> Remaining = new List<string>();
-    }
-
     internal sealed class SelfUpdateApplyOptions
     {
         /// <summary>

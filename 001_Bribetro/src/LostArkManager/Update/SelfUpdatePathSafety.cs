@@ -33,15 +33,17 @@ namespace Bribetro.LostArkManager.Update
             // checks.
             string full = Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             string rootText = Path.GetPathRoot(full);
+            // Under Mono on Linux the root "/" stands for a drive root such as "C:\".
+            bool slashRoot = Path.DirectorySeparatorChar == '/' && rootText == "/";
             // "C:\" 形状：盘符 + : + 分隔符。只接受这一种根形状。
-            if (string.IsNullOrEmpty(rootText) || rootText.Length != 3 || !char.IsLetter(rootText[0]) || rootText[1] != ':' || (rootText[2] != Path.DirectorySeparatorChar && rootText[2] != Path.AltDirectorySeparatorChar))
+            if (!slashRoot && (string.IsNullOrEmpty(rootText) || rootText.Length != 3 || !char.IsLetter(rootText[0]) || rootText[1] != ':' || (rootText[2] != Path.DirectorySeparatorChar && rootText[2] != Path.AltDirectorySeparatorChar)))
             {
                 throw new InvalidDataException(label + " 只接受本地盘符绝对路径");
             }
 
             // A length under 4 means only a drive root like "C:\" is left, which would cover the
             // whole volume.
-            if (full.Length < 4 || string.Equals(full, rootText, StringComparison.OrdinalIgnoreCase))
+            if (full.Length < (slashRoot ? 2 : 4) || string.Equals(full, rootText, StringComparison.OrdinalIgnoreCase))
             {
                 // 盘根本身范围过大，不允许作为路径。
                 throw new InvalidDataException(label + " 范围过大");
@@ -51,7 +53,7 @@ namespace Bribetro.LostArkManager.Update
         }
 
         // 遍历从 path（含自身）到卷根的每个祖先目录，任何一个是重解析点即拒绝。
-        internal static void RequireNoReparseAncestors(string path, string label, SelfUpdateTestHooks hooks)
+        internal static void RequireNoReparseAncestors(string path, string label, SelfUpdateTestHooks hooks = null)
         {
             // The walk starts at path itself and climbs through Parent until the volume root, so a
             // link anywhere above the file redirects every check below it.
@@ -84,7 +86,7 @@ namespace Bribetro.LostArkManager.Update
         }
 
         // targetPath 的父目录必须存在，父目录链与目标文件自身都不得是重解析点。
-        internal static string RequireSafeTarget(string rawPath, SelfUpdateTestHooks hooks)
+        internal static string RequireSafeTarget(string rawPath, SelfUpdateTestHooks hooks = null)
         {
             string full = RequireLocalAbsoluteShape(rawPath, "targetPath");
             string parent = Path.GetDirectoryName(full);
@@ -99,7 +101,7 @@ namespace Bribetro.LostArkManager.Update
         }
 
         // 文件必须存在，父目录链与文件自身都不是重解析点。
-        internal static void RequireSafeRegularFile(string path, string label, SelfUpdateTestHooks hooks)
+        internal static void RequireSafeRegularFile(string path, string label, SelfUpdateTestHooks hooks = null)
         {
             if (!File.Exists(path)) throw new FileNotFoundException(label + " 不存在", path);
             string directory = Path.GetDirectoryName(path);

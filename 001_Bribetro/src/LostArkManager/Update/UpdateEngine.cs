@@ -10,7 +10,7 @@ using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.Update
 {
-    internal static class ManagerCanonicalLaunch
+    internal static partial class ManagerCanonicalLaunch
     {
         internal const string FixedName = "BRIBETRO LOST ARK Manager.exe";
         /// <summary>
@@ -518,6 +518,8 @@ namespace Bribetro.LostArkManager.Update
         private readonly TimeSpan deadline; private readonly TimeSpan[] waits;
         internal HttpManagerManifestV1Transport(Uri mirror) : this(mirror, null,
             SignedManifestHttpCore.CheckDeadline, SignedManifestHttpCore.RetryWaits) { }
+        // The code names no mirror address, so the default transport has the stable line only.
+        internal HttpManagerManifestV1Transport() : this(null) { }
         private volatile string lastLineResults = string.Empty;
         internal HttpManagerManifestV1Transport(Uri mirror, Func<Uri, CancellationToken, ManifestReply> attemptValue, TimeSpan deadlineValue, TimeSpan[] waitsValue)
         {

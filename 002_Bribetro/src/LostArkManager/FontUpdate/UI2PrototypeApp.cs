@@ -119,7 +119,7 @@ using System.Threading;
 /// Helpers for fetching a signed descriptor; callers supply the exception factories so failures
 /// surface in their own exception types.
 /// </summary>
-internal static class SignedManifestHttpCore {
+internal static partial class SignedManifestHttpCore {
  internal const int ConnectTimeoutMilliseconds=5000; internal const int ReadTimeoutMilliseconds=5000; private const int ReadBufferBytes=8192;
  /// <summary>
  /// The raw string must first equal the built-in URL exactly. The parsed form is then still

@@ -1,16 +1,14 @@
 /*
- * Keeps the manager running from a copy of its executable whose file name carries its three-part
- * version. Prepare creates that copy by hashing the running file, copying it to a unique staging
- * file, verifying the copy and moving it into place; an identical existing copy is reused.
- * StartConfirmed calls Prepare only after startup wrote a confirmed request, and launches the copy
- * unless the manager is already running from it.
+ * Makes a copy of the manager's executable whose file name carries its three-part version.
+ * Prepare creates that copy by hashing the running file, copying it to a unique staging file,
+ * verifying the copy and moving it into place; an identical existing copy is reused.
  */
 using System;
 using System.IO;
 using Bribetro.LostArkManager.Install;
 
 namespace Bribetro.LostArkManager.Update {
-    static class ManagerCanonicalLaunch {
+    static partial class ManagerCanonicalLaunch {
         internal static string FileName(string version) {
             Version parsed;
             if (!Version.TryParse(version, out parsed) || parsed.Build < 0) {
@@ -63,26 +61,6 @@ namespace Bribetro.LostArkManager.Update {
                 throw new InvalidDataException("Canonical executable digest mismatch");
             }
             return target;
-        }
-
-        /// <summary>
-        /// Relaunches from the confirmed version-named path. Returns false when
-        /// no confirmed request was consumed or when already running from that path.
-        /// </summary>
-        internal static bool StartConfirmed(
-            ISelfUpdateHost host, SelfUpdateStartupResult startup) {
-            if (!startup.ConfirmedWritten) return false;
-            string launch = Prepare(host);
-            // Prepare returns the current path when it is already version-named, so equality means
-            // no relaunch is needed.
-            if (string.Equals(launch, host.SelfExecutablePath, StringComparison.OrdinalIgnoreCase)) {
-                return false;
-            }
-            // A process id of zero or below from the host counts as a failed start.
-            if (host.StartProcess(launch, string.Empty) <= 0) {
-                throw new IOException("Canonical executable did not start");
-            }
-            return true;
         }
     }
 }
