@@ -75,6 +75,30 @@ namespace Bribetro.Tests
         }
     }
 
+    /// <summary>The content folder of the stand-in server that test.sh starts (stubs/server).</summary>
+    internal static class Served
+    {
+        internal static string Put(string url, byte[] bytes)
+        {
+            var uri = new Uri(url);
+            string root = Environment.GetEnvironmentVariable("STUB_SERVER_CONTENT");
+            if (string.IsNullOrEmpty(root)) throw new InvalidOperationException("stand-in server not started (run ./test.sh)");
+            string file = System.IO.Path.Combine(root, uri.Host, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, bytes);
+            return file;
+        }
+        internal static void Remove(string url)
+        {
+            var uri = new Uri(url);
+            File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("STUB_SERVER_CONTENT"), uri.Host, uri.AbsolutePath.TrimStart('/')));
+        }
+    }
+
+    /// <summary>Tests that share the stand-in server's fixed URLs run one after another.</summary>
+    [Xunit.CollectionDefinition("stand-in server")]
+    public class StandInServerCollection { }
+
     internal static class Files
     {
         internal static string Sha256(byte[] bytes)

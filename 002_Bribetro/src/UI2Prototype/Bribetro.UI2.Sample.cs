@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Phase2c;
-using Bribetro.LostArkManager.Release;
 
 namespace Bribetro.UI2Prototype {
     sealed class SampleInstallService : IDisposable {

@@ -373,7 +373,7 @@ sealed class ReadOnlyStateReader {
             if (
                 Bribetro.LostArkManager.VoiceInstall.SignedVoiceManifestV2Verifier
                     .Sha256Hex(bytes) !=
-                "1C68DAC9040B4CCC1402108DDA48A6E92BD43759D249D615CD1059003AC9FCA8"
+                "E127C9026455613D482D54AD966942820B74EB0CE0542EFB2701B34454FA7724"
             ) {
                 throw new InvalidDataException("内置识别资料校验失败");
             }

@@ -47,6 +47,13 @@ namespace Bribetro.UI2Prototype
         private int epoch;
         private bool stopping;
         internal event Action<SampleInstallSnapshot> Changed;
+        /// <summary>
+        /// Production wiring: the real scope under the prototype root, the client guard, a
+        /// transaction on the scope's backup root, and the system clock.
+        /// </summary>
+        internal RealInstallService(string root, LocalizationDownloadService downloads, Func<InstallClientSelection> selected)
+            : this(downloads, selected, s => RealInstallScope.Production(root, s), new ClientInstallGuard(),
+                (scope, guard, known) => new FontInstallTransaction(scope.Paths.BackupRoot, null, guard, known), () => DateTimeOffset.UtcNow) { }
         internal RealInstallService(LocalizationDownloadService downloads, Func<InstallClientSelection> selected, Func<InstallClientSelection, RealInstallScope> scopes, ClientInstallGuard guard, Func<RealInstallScope, IFontInstallMutationGuard, FontKnownSet, FontInstallTransaction> transactions, Func<DateTimeOffset> now)
         {
             this.downloads = downloads; this.selected = selected; scopeFactory = scopes; clientGuard = guard; transactionFactory = transactions; clock = now;
@@ -308,7 +315,7 @@ namespace Bribetro.UI2Prototype
             /// guard runs. For a new install or a restore, the target is hashed again and must
             /// still match what Prepare saw. Other replace kinds skip that hash.
             /// </summary>
-            public void ValidateImmediatelyBeforeReplace(FontInstallReplaceKind kind, string root, string target) { c.Scope.Validate(owner.selected()); if (root != c.Scope.Paths.ClientRoot || target != c.Scope.Paths.TargetPath) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); original.ValidateImmediatelyBeforeReplace(kind, root, target); if (kind == FontInstallReplaceKind.NewInstall || kind == FontInstallReplaceKind.Restore) { FileDigest now = RealInstallFacts.Exists(target, false) ? FontFileDigest.Of(c.Scope.Policy, target, "替换前目标") : null; if (!RealInstallService.SameLive(c.Before.Live, now)) throw new InvalidOperationException("STALE_INSTALL_CONFIRMATION"); } }
+            public void ValidateImmediatelyBeforeReplace(FontInstallReplaceKind kind, string root, string target) { c.Scope.Validate(owner.selected()); if (root != c.Scope.Paths.ClientRoot || target != c.Scope.Paths.TargetPath) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); original.ValidateImmediatelyBeforeReplace(kind, root, target); if (kind == FontInstallReplaceKind.Install || kind == FontInstallReplaceKind.Restore) { FileDigest now = RealInstallFacts.Exists(target, false) ? FontFileDigest.Of(c.Scope.Policy, target, "替换前目标") : null; if (!RealInstallService.SameLive(c.Before.Live, now)) throw new InvalidOperationException("STALE_INSTALL_CONFIRMATION"); } }
         }
     }
 }

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Bribetro.LostArkManager.Shared;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.VoiceInstall;
 
