@@ -80,7 +80,9 @@ internal static class Program {
                     while(ServeRequest(tls, host)){}
                 }
             }
-        } catch(Exception e) when(e is IOException || e is SocketException || e is AuthenticationException || e is ObjectDisposedException){
+        } catch(Exception e){
+            // A client that goes away mid-answer (a paused or cancelled download) ends only its
+            // own connection; Mono's TLS stream may report it wrapped in an AggregateException.
             Console.Error.WriteLine("stub server: connection for "+host+" ended: "+e.Message);
         }
     }

@@ -59,6 +59,10 @@ namespace Bribetro.Tests
     {
         private static readonly Lazy<RSACryptoServiceProvider> rsa = new Lazy<RSACryptoServiceProvider>(() => new RSACryptoServiceProvider(3072));
         internal static RSAParameters Public { get { return rsa.Value.ExportParameters(false); } }
+        internal static Bribetro.LostArkManager.FontUpdate.FontUpdateRsaPublicKey Font()
+        {
+            return new Bribetro.LostArkManager.FontUpdate.FontUpdateRsaPublicKey(Bribetro.LostArkManager.FontUpdate.FontUpdateTrustAnchorV1.KeyId, Public.Modulus, Public.Exponent);
+        }
         internal static ManagerUpdateRsaPublicKey Manager()
         {
             return new ManagerUpdateRsaPublicKey(ManagerUpdateTrustAnchorV1.KeyId, Public.Modulus, Public.Exponent);
@@ -98,6 +102,36 @@ namespace Bribetro.Tests
     /// <summary>Tests that share the stand-in server's fixed URLs run one after another.</summary>
     [Xunit.CollectionDefinition("stand-in server")]
     public class StandInServerCollection { }
+
+    /// <summary>A stand-in game folder: the files discovery needs, with a client build the catalog's font gate pins.</summary>
+    internal static class GameFolder
+    {
+        internal static readonly byte[] Client = Encoding.ASCII.GetBytes("stand-in LOSTARK.exe ru291 build 1\n");
+        internal static readonly byte[] SimplifiedFont = Encoding.ASCII.GetBytes("stand-in font.lpk zh-CN 2026.08.14-r1\n");
+        internal static readonly byte[] TraditionalFont = Encoding.ASCII.GetBytes("stand-in font.lpk zh-TW 2026.08.14-r1\n");
+        internal static string Make(TempDir dir, byte[] font)
+        {
+            dir.Write("LOST ARK/EFGame/font.lpk", font);
+            dir.Write("LOST ARK/EFGame/config.lpk", new byte[] { 1 });
+            dir.Write("LOST ARK/Binaries/Win64/LOSTARK.exe", Client);
+            dir.Write("LOST ARK/Binaries/misc/LOSTARK.ver", Encoding.ASCII.GetBytes("2.9.1"));
+            Directory.CreateDirectory(dir.Combine("LOST ARK", "EFGame", "ReleasePC", "WwiseAudioPackage", "Russian"));
+            return dir.Combine("LOST ARK");
+        }
+    }
+
+    internal static class Wait
+    {
+        internal static void Until(Func<bool> done, string what, int seconds = 60)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException(what);
+                System.Threading.Thread.Sleep(50);
+            }
+        }
+    }
 
     internal static class Files
     {
