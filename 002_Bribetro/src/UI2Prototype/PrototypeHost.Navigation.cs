@@ -217,7 +217,7 @@ namespace Bribetro.UI2Prototype
                 hostVersion = HostVersion,
                 browserVersion = runtimeVersion,
                 process64 = Environment.Is64BitProcess,
-                deviceDpi = DeviceDpi,
+                deviceDpi = SplashDpi.Read(this),
                 clientWidth = ClientSize.Width,
                 clientHeight = ClientSize.Height,
                 webWidth = web == null ? 0 : web.ClientSize.Width,

@@ -44,8 +44,13 @@ namespace Bribetro.LostArkManager.Phase2d
                 {
                 }
             }
-            return Math.Max(96,control.DeviceDpi);
+            return Math.Max(96,DeviceDpi(control));
         }
+
+        // Mono's Windows Forms has no Control.DeviceDpi, so a method naming it fails to JIT; kept
+        // apart and not inlined, it is compiled only when GetDpiForWindow gave no value.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int DeviceDpi(Control control) { return control.DeviceDpi; }
 
         /// <summary>
         /// Moves bounds without resizing them so they fit in area, keeping the left and top edges

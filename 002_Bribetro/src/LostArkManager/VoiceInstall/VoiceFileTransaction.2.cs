@@ -115,8 +115,8 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 record = new VoiceRecoveryRecord();
                 record.RelativePath = spec.RelativePath;
                 // With no original there is nothing to back up, so the record starts directly at
-                // LiveCommitPending.
-                record.Phase = hadOriginal ? VoiceRecoveryPhase.BackupPending : VoiceRecoveryPhase.LiveCommitPending;
+                // IntentNoOriginal.
+                record.Phase = hadOriginal ? VoiceRecoveryPhase.BackupPending : VoiceRecoveryPhase.IntentNoOriginal;
                 record.HadOriginal = hadOriginal;
                 // -1 marks the absence of an original.
                 record.OriginalBytes = hadOriginal ? new FileInfo(livePath).Length : -1;

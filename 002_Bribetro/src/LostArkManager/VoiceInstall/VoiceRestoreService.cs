@@ -172,9 +172,9 @@ namespace Bribetro.LostArkManager.VoiceInstall {
                 return Failed(item, ex.Message);
             }
 
-            // The backup is inspected only for records still in the Backup phase; otherwise the
-            // convergence policy receives null.
-            VoiceBackupStatus pendingBackup = record.Phase == VoiceRecoveryPhase.Backup
+            // The backup is inspected only for records still in the BackupPending phase; otherwise
+            // the convergence policy receives null.
+            VoiceBackupStatus pendingBackup = record.Phase == VoiceRecoveryPhase.BackupPending
                 ? store.InspectBackup(record, true) : null;
             VoiceConvergence convergence = VoiceConvergencePolicy.Resolve(
                 record, liveExists, liveSha, pendingBackup, stamp);

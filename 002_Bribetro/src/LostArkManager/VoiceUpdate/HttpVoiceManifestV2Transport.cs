@@ -25,7 +25,7 @@ namespace Bribetro.LostArkManager.VoiceUpdate {
 
         public byte[] Fetch(CancellationToken cancellationToken) {
             Uri uri = VoiceManifestTrustAnchorV2.ValidateStableManifestUrl(
-                "https://download.example/lostark-manager/voice/update/v2/stable.json");
+                VoiceManifestTrustAnchorV2.StableManifestUrl);
             SignedManifestHttpCore.EnableTls12();
             HttpWebRequest request = SignedManifestHttpCore.CreateRequest(uri, UserAgent);
             HttpWebResponse response;
