@@ -19,7 +19,10 @@ namespace Bribetro.UI2Prototype
         private readonly SelfUpdateSystemHost system = new SelfUpdateSystemHost();
         internal OuterUpdateHost(string path, string version)
         {
-            string own = Process.GetCurrentProcess().MainModule.FileName;
+            // Under Mono the main module is the runtime itself; the running executable is then the
+            // first command-line argument.
+            string own = Type.GetType("Mono.Runtime") != null ? Environment.GetCommandLineArgs()[0]
+                : Process.GetCurrentProcess().MainModule.FileName;
             // Full paths are compared without regard to case, so a relative form or different
             // casing of the same file still matches.
             if (!string.Equals(Path.GetFullPath(path ?? ""), Path.GetFullPath(own),

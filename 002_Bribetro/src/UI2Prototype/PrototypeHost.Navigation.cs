@@ -56,12 +56,20 @@ namespace Bribetro.UI2Prototype
         {
             var data = root;
             var current = log.RunDirectory;
+            // The launcher hands its packages folder, their lock and this payload's id to the
+            // domain by name; old packages are cleaned beside the logs.
+            var packages = AppDomain.CurrentDomain.GetData("UI2.PackagesRoot") as string;
+            var packagesLock = AppDomain.CurrentDomain.GetData("UI2.PackagesLock") as string;
+            var payloadId = AppDomain.CurrentDomain.GetData("UI2.PayloadId") as string;
             logRetention = Task.Run(delegate ()
             {
                 try
                 {
                     log.Write("logRetention", LogRetention.Prune(data, current, DateTime.UtcNow,
                         delegate () { return logRetentionStop; }));
+                    if (packages != null && packagesLock != null)
+                        log.Write("packageRetention", Bribetro.LostArkManager.Update.PackageRetention.Clean(packages,
+                            packagesLock, payloadId, DateTime.UtcNow, delegate () { return logRetentionStop; }));
                 }
                 catch (Exception ex)
                 {

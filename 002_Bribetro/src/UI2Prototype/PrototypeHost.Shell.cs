@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.Phase2d;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace Bribetro.UI2Prototype
 {
