@@ -31,8 +31,7 @@ namespace Bribetro.Tests
             Assert.Equal(envelope, new HttpManagerManifestV1Transport().Fetch(CancellationToken.None));
 
             Served.Put(ManagerUpdateTrustAnchorV1.StableManifestUrl, new byte[HttpManagerManifestV1Transport.MaximumEnvelopeBytes + 1]);
-            var transport = new HttpManagerManifestV1Transport(null, null, TimeSpan.Zero, new TimeSpan[0]);
-            Assert.Contains("超出大小限制", Assert.Throws<ManagerManifestProtocolException>(() => transport.Fetch(CancellationToken.None)).Message);
+            Assert.Contains("超出大小限制", Assert.Throws<ManagerManifestProtocolException>(() => new HttpManagerManifestV1Transport().Fetch(CancellationToken.None)).Message);
 
             Served.Remove(ManagerUpdateTrustAnchorV1.StableManifestUrl);
             Assert.Contains("HTTP 404", Assert.Throws<ManagerManifestProtocolException>(() => new HttpManagerManifestV1Transport().Fetch(CancellationToken.None)).Message);

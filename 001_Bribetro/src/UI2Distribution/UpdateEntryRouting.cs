@@ -1,7 +1,7 @@
 /*
- * Settles which self-update root a start of the launcher works on. The launcher's own root is the
- * default; a copy that runs from the standing Manager's pending tree was staged by that Manager's
- * update and belongs to its root.
+ * Settles which self-update root a start of the launcher works on: the candidate root built from
+ * the launcher's data root, unless the running copy sits in the production root's pending tree,
+ * where the host's update flow stages the new executable; that copy belongs to the production root.
  */
 using Bribetro.LostArkManager.Update;
 

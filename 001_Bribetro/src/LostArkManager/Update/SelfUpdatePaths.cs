@@ -2,7 +2,7 @@
  * Names the files of one self-update root: the ticket, the pending tree the new executable is
  * downloaded into, and (through SelfUpdateLastResult) the last-result record. The launcher and the
  * host build the same root, <data>\shared-v1\runtime-data\program\update; CreateProduction names
- * the standing Manager's own root beside its other state under LocalApplicationData.
+ * it from LocalApplicationData alone, where the distribution keeps its data.
  */
 using System;
 using System.IO;
@@ -31,7 +31,8 @@ namespace Bribetro.LostArkManager.Update
         {
             string localAppRoot = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             if (string.IsNullOrWhiteSpace(localAppRoot)) throw new InvalidOperationException("无法定位 LocalApplicationData");
-            return new SelfUpdatePaths(Path.Combine(localAppRoot, "BRIBETRO", "LostArkManager", "self-update"));
+            return new SelfUpdatePaths(Path.Combine(localAppRoot, "BRIBETRO", "LostArkManager", "ui2", "shared-v1",
+                "runtime-data", "program", "update"));
         }
 
         /// <summary>

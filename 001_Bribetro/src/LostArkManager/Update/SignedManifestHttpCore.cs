@@ -122,8 +122,9 @@ namespace Bribetro.LostArkManager.Update
 
         /// <summary>
         /// One GET through CreateRequest; cancellation aborts it. A 200 reply carries the body read
-        /// by ReadBoundedBody; any other status the server answered with directly (a redirect is
-        /// never followed) comes back with an empty body for the caller to judge. HTTP 429 and 503
+        /// by ReadBoundedBody (a body it refuses is this line's answer, marked by RejectLine); any
+        /// other status the server answered with directly (a redirect is never followed) comes back
+        /// with an empty body for the caller to judge. HTTP 429 and 503
         /// become an IOException that IsServerBusy recognises and that is retried; other error
         /// statuses go through TranslateWebException and are marked by RejectLine.
         /// </summary>
@@ -159,7 +160,7 @@ namespace Bribetro.LostArkManager.Update
                     {
                         int status = (int)response.StatusCode;
                         byte[] body = status != 200 ? new byte[0] : ReadBoundedBody(response.GetResponseStream(),
-                            response.ContentLength, maximumBytes, token, message => error(message, null));
+                            response.ContentLength, maximumBytes, token, message => RejectLine(error(message, null)));
                         return new ManifestReply(status, response.ContentType, body);
                     }
                 }

@@ -74,9 +74,6 @@ namespace Bribetro.LostArkManager.Download
 
         internal CancellationToken Token { get { return interrupt.Token; } }
 
-        /// <summary>True once RequestCancel was called, so the engine can tell a cancel from a pause.</summary>
-        internal bool CancelRequested { get { return cancelRequested; } }
-
         internal void RequestPause() { interrupt.Cancel(); }
 
         internal void RequestCancel() { cancelRequested = true; interrupt.Cancel(); }

@@ -123,8 +123,8 @@ namespace Bribetro.LostArkManager.Install
         }
 
         /// <summary>
-        /// Writes the journal whole. With keepPrevious, the journal it replaces is first kept as
-        /// journal.v1.previous.json, so a current journal always exists beside a previous one.
+        /// Writes the journal whole. With keepPrevious, the journal it replaces (if any) is first
+        /// kept as journal.v1.previous.json, so a previous journal never exists without a current one.
         /// </summary>
         internal void Write(FontInstallPaths paths, FontInstallJournal journal, bool keepPrevious)
         {

@@ -141,7 +141,7 @@ namespace Bribetro.LostArkManager.Phase2c
             error = 0;
             ClientDirectoryWriteCapability? forced = hooks.DirectoryWriteCapabilityOverride == null ? null : hooks.DirectoryWriteCapabilityOverride(efGame);
             if (forced.HasValue) return forced.Value;
-            string probe = Path.Combine(efGame, ".bribetro-font-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
+            string probe = Path.Combine(efGame, ".bribetro-write-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
             try
             {
                 using (new FileStream(probe, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)) { }

@@ -1,7 +1,7 @@
 /*
  * Supplies the display face for the splash screen's brand text. The character art and its
- * typeface are not part of this repository, so the art is a blank placeholder and the display
- * face is the plain system face.
+ * typeface are not part of this repository: no art is drawn (missing art stays blank) and the
+ * display face is the plain system face.
  */
 using System.Drawing;
 
