@@ -3,10 +3,8 @@
  * whether the file is there, and its size and uppercase SHA-256. The file is read with FileShare.Read
  * so no writer can change it while it is hashed; read failures are thrown to the caller.
  */
-using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {
@@ -29,10 +27,7 @@ namespace Bribetro.LostArkManager.FontUpdate
             using (SHA256 sha = SHA256.Create())
             {
                 target.Bytes = stream.Length;
-                byte[] hash = sha.ComputeHash(stream);
-                StringBuilder text = new StringBuilder(64);
-                for (int i = 0; i < hash.Length; i++) text.Append(hash[i].ToString("X2", CultureInfo.InvariantCulture));
-                target.Sha256 = text.ToString();
+                target.Sha256 = Bribetro.LostArkManager.Install.FontFileDigest.Hex(sha.ComputeHash(stream));
             }
             target.Exists = true;
             return target;

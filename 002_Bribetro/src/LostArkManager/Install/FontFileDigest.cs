@@ -62,13 +62,6 @@ namespace Bribetro.LostArkManager.Install
             }
         }
 
-        internal static bool IsSha256(string value)
-        {
-            if (value == null || value.Length != 64) return false;
-            foreach (char ch in value) if (!((ch >= '0' && ch <= '9') || (ch >= 'A' && ch <= 'F'))) return false;
-            return true;
-        }
-
         internal static string Hex(byte[] hash)
         {
             var text = new StringBuilder(hash.Length * 2);

@@ -8,10 +8,7 @@
  * paths, and holds the cache object open while it is checked and copied.
  */
 using System;
-using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using Bribetro.LostArkManager.Update;
 
 namespace Bribetro.LostArkManager.Install
@@ -86,7 +83,7 @@ namespace Bribetro.LostArkManager.Install
         {
             if (spec == null) throw new ArgumentNullException("spec");
             string cacheRoot = SelfUpdatePathSafety.RequireLocalAbsoluteShape(spec.CacheRoot, "下载缓存目录");
-            if (!FontFileDigest.IsSha256(spec.ExpectedSha256)) throw new InvalidDataException("字体缓存的 SHA-256 无效");
+            if (!FontUpdate.FontUpdateIdentityPolicy.IsSha256(spec.ExpectedSha256)) throw new InvalidDataException("字体缓存的 SHA-256 无效");
             if (spec.ExpectedBytes <= 0) throw new InvalidDataException("字体缓存的大小无效");
             string name = spec.CacheFileName;
             // One plain file name: no folder part, no . or .., nothing the file system refuses.
@@ -131,7 +128,7 @@ namespace Bribetro.LostArkManager.Install
         {
             string root = SelfUpdatePathSafety.RequireLocalAbsoluteShape(clientRoot, "游戏目录");
             if (!Directory.Exists(root)) throw new DirectoryNotFoundException("游戏目录不存在：" + root);
-            var paths = new FontInstallPaths(root, backupRoot, Path.Combine(backupRoot, ClientKey(root)));
+            var paths = new FontInstallPaths(root, backupRoot, Path.Combine(backupRoot, Bribetro.LostArkManager.VoiceInstall.VoiceRecoveryPaths.ClientKeyOf(root)));
             if (!Directory.Exists(paths.TargetDirectory)) throw new DirectoryNotFoundException("游戏目录缺少 EFGame：" + root);
             // The walk from EFGame covers the client root and every folder above it.
             SelfUpdatePathSafety.RequireNoReparseAncestors(paths.TargetDirectory, "游戏目录");
@@ -142,19 +139,6 @@ namespace Bribetro.LostArkManager.Install
                 SelfUpdatePathSafety.RequireNoReparseAncestors(paths.StateDirectory, "字体备份目录");
             }
             return paths;
-        }
-
-        /// <summary>
-        /// 32 lowercase hex characters of the SHA-256 of the upper-cased full root, so one client
-        /// maps to one folder however its letters are cased.
-        /// </summary>
-        private static string ClientKey(string root)
-        {
-            byte[] hash;
-            using (SHA256 sha = SHA256.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(root.ToUpperInvariant()));
-            var key = new StringBuilder(32);
-            for (int i = 0; i < 16; i++) key.Append(hash[i].ToString("x2", CultureInfo.InvariantCulture));
-            return key.ToString();
         }
     }
 }

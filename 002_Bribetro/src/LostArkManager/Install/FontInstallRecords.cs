@@ -165,7 +165,7 @@ namespace Bribetro.LostArkManager.Install
             for (int i = 1; i < lines.Length; i++)
             {
                 if (lines[i].Length == 0) continue;
-                if (!FontFileDigest.IsSha256(lines[i])) throw new InvalidDataException("安装历史记录异常，未重建。");
+                if (!FontUpdate.FontUpdateIdentityPolicy.IsSha256(lines[i])) throw new InvalidDataException("安装历史记录异常，未重建。");
                 if (!values.Contains(lines[i])) values.Add(lines[i]);
             }
             return values;
@@ -220,7 +220,7 @@ namespace Bribetro.LostArkManager.Install
         {
             if (allowNull && value[key] == null) return null;
             string result = value[key] as string;
-            if (!FontFileDigest.IsSha256(result)) throw new InvalidDataException(label + " 的 " + key + " 必须是大写 SHA-256");
+            if (!FontUpdate.FontUpdateIdentityPolicy.IsSha256(result)) throw new InvalidDataException(label + " 的 " + key + " 必须是大写 SHA-256");
             return result;
         }
 

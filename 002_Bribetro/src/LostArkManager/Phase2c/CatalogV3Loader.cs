@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
 using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.Phase2c
@@ -27,8 +25,7 @@ namespace Bribetro.LostArkManager.Phase2c
         internal static InstallCatalogV3 ValidatePinnedEmbedded(byte[] catalogBytes)
         {
             if (catalogBytes == null || catalogBytes.Length == 0) throw new InvalidDataException("内置 catalog 缺失");
-            string sha;
-            using (SHA256 hash = SHA256.Create()) sha = Hex(hash.ComputeHash(catalogBytes));
+            string sha = Bribetro.LostArkManager.Update.SignedManagerManifestV1Verifier.Sha256Hex(catalogBytes);
             if (!string.Equals(sha, PinnedSha256, StringComparison.Ordinal)) throw new InvalidDataException("内置 catalog 与固定 SHA-256 不一致");
             Dictionary<string, object> root = Object(StrictJsonParser.ParseUtf8(catalogBytes, MaximumBytes), "$");
             Keys(root, "$", "schemaVersion", "catalogId", "revision", "catalogTrustMode", "executionPolicy", "networkAccessAllowed",
@@ -164,21 +161,8 @@ namespace Bribetro.LostArkManager.Phase2c
         private static string Sha256(object value, string path)
         {
             string text = value as string;
-            if (text == null || text.Length != 64 || !IsUpperHex(text)) throw new InvalidDataException(path + "：必须是大写 SHA-256");
+            if (!Bribetro.LostArkManager.FontUpdate.FontUpdateIdentityPolicy.IsSha256(text)) throw new InvalidDataException(path + "：必须是大写 SHA-256");
             return text;
-        }
-
-        private static bool IsUpperHex(string text)
-        {
-            foreach (char ch in text) if (!((ch >= '0' && ch <= '9') || (ch >= 'A' && ch <= 'F'))) return false;
-            return true;
-        }
-
-        private static string Hex(byte[] bytes)
-        {
-            var text = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes) text.Append(b.ToString("X2", CultureInfo.InvariantCulture));
-            return text.ToString();
         }
     }
 }

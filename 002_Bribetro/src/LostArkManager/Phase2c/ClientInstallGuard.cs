@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.Update;
 
@@ -95,10 +94,7 @@ namespace Bribetro.LostArkManager.Phase2c
             string exe = Path.Combine(root, "Binaries", "Win64", "LOSTARK.exe");
             if (!File.Exists(exe)) throw new InvalidDataException("未找到游戏主程序：" + exe);
             if ((File.GetAttributes(exe) & FileAttributes.ReparsePoint) != 0 || Forced(exe)) throw new InvalidDataException("游戏主程序是重解析点：" + exe);
-            string sha;
-            using (FileStream stream = new FileStream(exe, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
-            using (SHA256 hash = SHA256.Create())
-                sha = FontFileDigest.Hex(hash.ComputeHash(stream));
+            string sha = SelfUpdateAtomicFile.Sha256OfFile(exe);
             if (!fingerprints.Contains(sha)) throw new InvalidDataException("游戏客户端版本不在字体兼容范围内，未写入（指纹 " + sha + "）");
         }
 
