@@ -10,4 +10,8 @@ dotnet build 001_Bribetro/src/UI2Distribution/UI2Distribution.csproj -nologo -v 
 export XDG_DATA_HOME="${XDG_DATA_HOME:-$PWD/.run/data}"
 mkdir -p "$XDG_DATA_HOME"
 export WEBVIEW2_STANDIN_PORT="${WEBVIEW2_STANDIN_PORT:-18444}"
-exec xvfb-run -a mono "001_Bribetro/src/UI2Distribution/bin/Debug/BRIBETRO LOST ARK Manager.exe" "$@"
+# The launcher gets a process group of its own, which the processes it starts (the update helper,
+# the restarted version) keep; the display lives until that group is empty.
+exec xvfb-run -a bash -c 'setsid mono "$0" "$@" & launcher=$!; wait $launcher; code=$?
+while kill -0 -- -$launcher 2>/dev/null; do sleep 1; done; exit $code' \
+    "001_Bribetro/src/UI2Distribution/bin/Debug/BRIBETRO LOST ARK Manager.exe" "$@"
