@@ -93,13 +93,15 @@ internal sealed class ProgramUpdateOperations:IDisposable
   /// </summary>
   private void Publish() { state.revision=checked(state.revision+1);var h=Changed;if(h!=null)h(state.Copy());}
   private void Phase(string phase,string message) {
-    // All UI flags come from the phase name alone. For example, "Paused" gives active, canResume
-    // and canCancel (unless stopping) but not canPause.
+    // All UI flags come from the phase name, and pause and cancel also need the download unfinished
+    // (pendingPath is set only once it is verified), so the confirmation's "Preparing" gives
+    // neither. For example, "Paused" gives active, canResume and canCancel (unless stopping) but not
+    // canPause.
     state.phase=phase;state.message=message;state.awaitingConfirmation=phase=="AwaitingConfirmation";
     state.active=phase=="Checking"||phase=="Preparing"||phase=="Downloading"||phase=="Verifying"||
       phase=="Committing"||phase=="FinalVerification"||phase=="Paused"||phase=="Pausing"||phase=="Cancelling"||
       phase=="Applying"||phase=="Restarting";
-    state.canPause=!stopping&&(phase=="Preparing"||phase=="Downloading"||phase=="Verifying");
+    state.canPause=!stopping&&pendingPath==null&&(phase=="Preparing"||phase=="Downloading"||phase=="Verifying");
     state.canResume=!stopping&&phase=="Paused";
     state.canCancel=!stopping&&(state.canPause||state.canResume||phase=="Pausing");
     if(phase!="Downloading") state.bytesPerSecond=0;Publish();

@@ -20,9 +20,10 @@ namespace Bribetro.UI2Prototype {
         private readonly EvidenceLog log;
         /// <summary>
         /// Both limits apply to parsing incoming messages and to serializing replies through this
-        /// instance; the 16 KiB length matches the raw size check in Receive.
+        /// instance; the length is not capped here, because Receive already refuses incoming text
+        /// over 16 KiB and a reply or event may be longer.
         /// </summary>
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024, RecursionLimit = 8 };
+        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 8 };
         internal string SessionId { get; private set; }
         /// <summary>
         /// Reply cache keyed by request id; replyOrder keeps insertion order so RememberReply can

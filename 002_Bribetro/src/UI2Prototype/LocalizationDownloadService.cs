@@ -292,13 +292,14 @@ namespace Bribetro.UI2Prototype
                     state.checkStatus != "Verified" ||
                     generation != state.checkGeneration)
                     throw new InvalidOperationException("CHECK_REQUIRED");
-                selection = check.SelectForDownload(language == "simplified"
+                FontUpdateDownloadSelection chosen = check.SelectForDownload(language == "simplified"
                     ? "font-zh-cn" : "font-zh-tw");
+                // Acceptance is confirmed against the state store before the selection, plan,
+                // runner or published state is replaced.
+                store.RequireAccepted(chosen);
+                selection = chosen;
                 selectedHistory = check.History;
                 selectedGeneration = generation;
-                // Acceptance is confirmed against the state store before any plan, runner or
-                // published state is built.
-                store.RequireAccepted(selection);
                 DownloadSpec spec = selection.CreateDownloadSpec();
                 // The spec frozen here is what OnProgress compares every report against.
                 plan = DownloadPlanProjection.Freeze(new[] { spec });

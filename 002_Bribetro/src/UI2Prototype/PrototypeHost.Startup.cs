@@ -192,7 +192,8 @@ namespace Bribetro.UI2Prototype
                 {
                     if (sessionGameRoot != null) dialog.SelectedPath = sessionGameRoot;
                     if (dialog.ShowDialog(this) == DialogResult.OK && !shuttingDown && !ClosePending
-                        && !downloads.Snapshot().active && !installs.Busy && !voice.Busy)
+                        && !downloads.Snapshot().active && !installs.Busy && !voice.Busy
+                        && !(ProgramBusy && ProgramUpdateState.phase != "Checking") && !voiceInstalls.Busy)
                     {
                         installs.InvalidateSession(); sessionGameRoot = dialog.SelectedPath; RefreshReadOnly();
                     }

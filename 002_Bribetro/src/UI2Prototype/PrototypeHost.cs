@@ -69,7 +69,7 @@ namespace Bribetro.UI2Prototype
         /// </summary>
         internal void RequireInstallCommand(bool sampleCommand)
         {
-            if (voice.Busy || ProgramBusy || voiceInstalls.Busy) throw new InvalidOperationException("TASK_ACTIVE");
+            if (downloads.Busy || voice.Busy || ProgramBusy || voiceInstalls.Busy) throw new InvalidOperationException("TASK_ACTIVE");
             if (DemoMode || !installs.Enabled || installs.SampleMode != sampleCommand) throw new InvalidOperationException("INSTALL_CONTEXT_REQUIRED");
             if (ClosePending) throw new InvalidOperationException("CLOSE_PENDING");
         }

@@ -240,7 +240,11 @@ namespace Bribetro.UI2Prototype
                         RequireContext(c); if (c.Input != null) VerifyCache(c);
                         clientGuard.ValidateForInstall(c.Scope.Paths.ClientRoot); RequireContext(c);
                         if (clock() > c.Expires) throw new InvalidOperationException("STALE_INSTALL_CONFIRMATION");
-                        lock (sync) Phase(c.Kind == "install" ? "Installing" : "Restoring", c.Kind == "install" ? "正在执行原汉化安装事务；此阶段不可取消。" : "正在恢复安装前备份；此阶段不可取消。");
+                        lock (sync)
+                        {
+                            if (ticket != epoch || stopping) { Phase("Cancelled", "确认上下文已失效，未写入。"); return; }
+                            Phase(c.Kind == "install" ? "Installing" : "Restoring", c.Kind == "install" ? "正在执行原汉化安装事务；此阶段不可取消。" : "正在恢复安装前备份；此阶段不可取消。");
+                        }
                         // The Guard gives the transaction the same confirmation context, so it can
                         // run the checks again at its own lock and just before replacement.
                         FontInstallTransaction transaction = transactionFactory(c.Scope, new Guard(this, c), Known(c.Input));

@@ -495,7 +495,7 @@ namespace Bribetro.UI2Prototype
                                 CheckGeneration = source.checkGeneration,
                                 Expires = DateTime.UtcNow.AddMinutes(2)
                             };
-                            state.warning = string.Join("；", auth.Warnings);
+                            lock (sync) state.warning = string.Join("；", auth.Warnings);
                         }
                         lock (sync)
                         {
@@ -703,9 +703,12 @@ namespace Bribetro.UI2Prototype
                         VoiceConvergenceReport report = new VoiceFileTransaction(Store(true), Journal(true), null)
                             .Converge(DateTime.UtcNow);
                         changed = report.Converged;
-                        state.conflicts = report.Conflicts + report.Damaged;
-                        state.failed = report.Failed;
-                        state.processedFiles = report.Converged + report.Stable;
+                        lock (sync)
+                        {
+                            state.conflicts = report.Conflicts + report.Damaged;
+                            state.failed = report.Failed;
+                            state.processedFiles = report.Converged + report.Stable;
+                        }
                     }
                     Facts(c.Input == null ? null : c.Input.Manifest);
                     lock (sync)
@@ -766,7 +769,7 @@ namespace Bribetro.UI2Prototype
                 // The full exception text goes to diagnostic, while the message uses
                 // VoiceFailureText for the reason.
                 state.diagnostic = ex.ToString();
-                Phase("Failed", (state.kind == "restore" ? "本次没有完成恢复。" : "无法安全保存或写入当前语音文件，本次安装已停止。") + VoiceFailureText.Reason(ex) + " 已完成的文件以实际结果为准。");
+                Phase("Failed", (state.phase == "Reading" ? "本次没有完成只读核对。" : state.kind == "restore" ? "本次没有完成恢复。" : state.kind == "recover" ? "本次没有完成事务恢复。" : "无法安全保存或写入当前语音文件，本次安装已停止。") + VoiceFailureText.Reason(ex) + " 已完成的文件以实际结果为准。");
             }
         }
 

@@ -306,13 +306,13 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 RequireBefore(record, livePath);
                 if (targetExisted) RequireSafeExistingTarget(livePath);
                 // Records what the live file is expected to hold before and after the swap.
-                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.LiveStagePending, record.LastWrittenSha256, spec.TargetSha256, stamp);
+                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.LiveStagePending, record.OriginalSha256, spec.TargetSha256, stamp);
                 CopyFlushed(spec.SourcePath, liveStage);
                 // The staged copy is checked against the expected size and hash before it can
                 // replace anything.
                 RequireIdentity(liveStage, spec.TargetBytes, spec.TargetSha256, "live stage 文件");
                 Invoke(hooks == null ? (Action)null : hooks.AfterLiveStaged);
-                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.LiveReplacePending, record.LastWrittenSha256, spec.TargetSha256, stamp);
+                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.LiveReplacePending, record.OriginalSha256, spec.TargetSha256, stamp);
                 RequireBefore(record, livePath);
                 // The backup is checked again just before the original is overwritten; a missing
                 // or altered backup stops the install.
@@ -375,7 +375,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             managed.PreviousRecordBase64 = null;
             try
             {
-                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.MetaManagedPending, record.LastWrittenSha256, spec.TargetSha256, stamp);
+                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.MetaManagedPending, record.OriginalSha256, spec.TargetSha256, stamp);
                 if (hooks != null && hooks.FailMetaManagedWrite)
                     throw new IOException("fixture: 模拟 Managed 元数据写入失败");
                 store.WriteRecord(managed);
@@ -719,7 +719,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
         {
             try
             {
-                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, step, record.LastWrittenSha256, spec.TargetSha256, stamp);
+                WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, step, record.OriginalSha256, spec.TargetSha256, stamp);
                 if (hooks != null && hooks.FailPendingIntentWrite)
                     throw new IOException("fixture: 模拟 pendingWrite 落盘失败");
                 store.WriteRecord(record);
