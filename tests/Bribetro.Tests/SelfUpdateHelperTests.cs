@@ -137,7 +137,7 @@ namespace Bribetro.Tests
         }
 
         [Fact]
-        public void HelperRollsBackWhenTheNewVersionNeverConfirms()
+        public void HelperRollsBackWhenTheNewVersionNeverConfirmsAndReportsADeniedTicketWrite()
         {
             using (var dir = new TempDir())
             {
@@ -156,6 +156,18 @@ namespace Bribetro.Tests
                 Assert.Contains("outcome=RolledBack", File.ReadAllText(SelfUpdateLastResult.PathFor(paths)));
                 Assert.True(applied.OldVersionRestarted);
                 Assert.Equal(2, helper.Started.Count(s => s.StartsWith(target + "|", StringComparison.Ordinal)));
+
+                // The ticket write after the replace is denied (here the update folder turns into
+                // a link to /sys, which takes no new file even from root): the run still reports
+                // its result, Indeterminate, with the new build in place.
+                dir.Write("update/.pending/objects/x/new.exe", new byte[] { 4, 5, 6, 7 });
+                Issue(paths, target, pending, 1, "6.7.0");
+                var hooks = new SelfUpdateTestHooks { OnStepCompleted = step => { if (step == SelfUpdateStep.Replaced) { Directory.Move(paths.UpdateRoot, dir.Combine("update-moved")); Process.Start(new ProcessStartInfo("ln", "-s /sys/kernel \"" + paths.UpdateRoot + "\"") { UseShellExecute = false }).WaitForExitCode(); } } };
+                try { applied = SelfUpdateApplier.Run(paths, helper, new SelfUpdateApplyOptions { Hooks = hooks }); }
+                finally { File.Delete(paths.UpdateRoot); }
+                Assert.Equal(SelfUpdateApplyOutcome.Indeterminate, applied.Outcome);
+                Assert.StartsWith("awaiting-write-denied:", applied.Reason);
+                Assert.Equal(new byte[] { 4, 5, 6, 7 }, File.ReadAllBytes(target));
             }
         }
     }

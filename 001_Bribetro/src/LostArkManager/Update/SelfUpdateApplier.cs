@@ -104,8 +104,8 @@ namespace Bribetro.LostArkManager.Update
             // Consumed is persisted before any file changes, so from here on a crash leaves a
             // ticket that Prepare reports as an unresolved transaction rather than a fresh one.
             try { SelfUpdateTicketStore.Advance(paths, ticket, SelfUpdateTicketState.Consumed, host.UtcNow); }
-            catch (IOException e) { return Refuse(result, "consume-write-failed:" + e.Message); }
-            catch (UnauthorizedAccessException e) { return Refuse(result, "consume-write-denied:" + e.Message); }
+            catch (IOException e) { return Release(paths, host, options, ticket, Refuse(result, "consume-write-failed:" + e.Message), false); }
+            catch (UnauthorizedAccessException e) { return Release(paths, host, options, ticket, Refuse(result, "consume-write-denied:" + e.Message), false); }
             result.TicketConsumed = true;
             Step(result, options, SelfUpdateStep.MarkedConsumed);
             string newPath = target + ".new";
@@ -147,6 +147,7 @@ namespace Bribetro.LostArkManager.Update
             // the outcome is Indeterminate rather than a rollback.
             try { SelfUpdateTicketStore.Advance(paths, ticket, SelfUpdateTicketState.AwaitingConfirmation, host.UtcNow); }
             catch (IOException e) { return Fail(result, SelfUpdateApplyOutcome.Indeterminate, "awaiting-write-failed:" + e.Message); }
+            catch (UnauthorizedAccessException e) { return Fail(result, SelfUpdateApplyOutcome.Indeterminate, "awaiting-write-denied:" + e.Message); }
             Step(result, options, SelfUpdateStep.MarkedAwaitingConfirmation);
             // A failed start is only traced; the confirmation wait below then times out and
             // triggers rollback.
