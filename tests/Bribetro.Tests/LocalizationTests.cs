@@ -11,7 +11,7 @@ using System.Threading;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 using Bribetro.UI2Prototype;
 using Xunit;
 

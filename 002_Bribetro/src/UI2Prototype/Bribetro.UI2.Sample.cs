@@ -17,7 +17,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.FontUpdate;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.UI2Prototype {
     sealed class SampleInstallService : IDisposable {

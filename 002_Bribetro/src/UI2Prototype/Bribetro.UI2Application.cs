@@ -11,7 +11,7 @@ using System;using System.Linq;using System.IO; using System.Collections.Generic
 using System.Reflection; using System.Threading; using System.Threading.Tasks;using System.Windows.Forms; using Microsoft.Web.WebView2.Core; using Microsoft.Web.WebView2.WinForms; using System.Drawing;
 using System.Diagnostics;using System.Runtime.CompilerServices;using System.Runtime.Versioning;using System.Drawing.Imaging;
 using Bribetro.LostArkManager.Update;
-using Bribetro.LostArkManager.Download;using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Download;using Bribetro.LostArkManager.Startup;
 
 namespace Bribetro.UI2Prototype {
 /// <summary>Fail-closed executor for the signed outer distribution update.</summary>

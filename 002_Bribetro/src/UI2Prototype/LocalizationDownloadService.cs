@@ -17,7 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.UI2Prototype
 {

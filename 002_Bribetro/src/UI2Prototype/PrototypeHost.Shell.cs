@@ -13,7 +13,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace Bribetro.UI2Prototype

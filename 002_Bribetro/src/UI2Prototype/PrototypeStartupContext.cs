@@ -3,7 +3,7 @@ namespace Bribetro.UI2Prototype {
   using System;
   using System.Drawing;
   using System.Windows.Forms;
-  using Bribetro.LostArkManager.Phase2d;
+  using Bribetro.LostArkManager.Startup;
   sealed class PrototypeStartupContext:ApplicationContext {
     const string SplashTitle="BRIBETRO LOST ARK Manager";
     /// <summary>

@@ -69,7 +69,7 @@ sealed class ReadOnlyStateReader {
                     // candidates can report ReadFailed instead of NotFound.
                     bool denied = false;
                     var hooks = new Bribetro.LostArkManager
-                        .Phase2d.ClientRootDiscoveryHooks {
+                        .Startup.ClientRootDiscoveryHooks {
                         DirectoryExists = (p) => DiscoveryExists(p, true,
                             () => { denied = true; }),
                         FileExists = (p) => DiscoveryExists(p, false,
@@ -127,12 +127,12 @@ sealed class ReadOnlyStateReader {
                     // Discovery receives a fixed default path, the registry and fixed-drive
                     // providers, and the hooks above.
                     var discovery =
-                        new Bribetro.LostArkManager.Phase2d
+                        new Bribetro.LostArkManager.Startup
                             .ClientRootDiscovery(localData,
                                 @"C:\VK Play\LOST ARK",
-                                new Bribetro.LostArkManager.Phase2d
+                                new Bribetro.LostArkManager.Startup
                                     .RuntimeClientRootRegistryReader(),
-                                new Bribetro.LostArkManager.Phase2d
+                                new Bribetro.LostArkManager.Startup
                                     .RuntimeClientRootFixedDriveProvider(),
                                 hooks).Discover();
                     // At most 32 candidate roots are kept.
@@ -156,7 +156,7 @@ sealed class ReadOnlyStateReader {
                 if (!current()) return;
                 // Manual and discovered roots both pass through the same normalization and layout
                 // checks.
-                s.gamePath = Bribetro.LostArkManager.Phase2d
+                s.gamePath = Bribetro.LostArkManager.Startup
                     .ClientRootPathSafety.NormalizeLocalAbsolutePath(
                         selectedRoot, false);
                 // The layout needs the root, its EFGame folder and the executable under
@@ -259,7 +259,7 @@ sealed class ReadOnlyStateReader {
             throw new DirectoryNotFoundException("目录不存在：" + path);
         }
         if ((a & FileAttributes.Directory) == 0) throw new IOException("不是目录");
-        Bribetro.LostArkManager.Phase2d.ClientRootPathSafety
+        Bribetro.LostArkManager.Startup.ClientRootPathSafety
             .EnsurePlainDirectoryAndAncestors(path);
     }
     /// <summary>
@@ -278,7 +278,7 @@ sealed class ReadOnlyStateReader {
     /// </summary>
     internal static byte[] ReadSmall(string path, int maximum) {
         RequireFile(path);
-        return Bribetro.LostArkManager.Phase2d.ClientRootPathSafety
+        return Bribetro.LostArkManager.Startup.ClientRootPathSafety
             .ReadBoundedPlainFile(path, maximum);
     }
     /// <summary>

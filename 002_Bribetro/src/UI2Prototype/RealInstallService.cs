@@ -15,7 +15,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 namespace Bribetro.UI2Prototype
 {
     internal sealed class RealInstallService : IDisposable

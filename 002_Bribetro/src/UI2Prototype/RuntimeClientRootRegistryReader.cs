@@ -10,7 +10,7 @@ using System.IO;
 using System.Security;
 using Microsoft.Win32;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal sealed class RuntimeClientRootRegistryReader : IClientRootRegistryReader
     {

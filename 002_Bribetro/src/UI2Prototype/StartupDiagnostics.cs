@@ -7,7 +7,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 
 namespace Bribetro.UI2Prototype
 {

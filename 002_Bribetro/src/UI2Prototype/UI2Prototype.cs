@@ -26,7 +26,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.VoiceInstall;
 using Bribetro.LostArkManager.VoiceUpdate;
 
@@ -299,7 +299,7 @@ namespace Bribetro.UI2Prototype
     }
 }
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>
     /// One accepted client folder: its normalized path, the source it came from and a short

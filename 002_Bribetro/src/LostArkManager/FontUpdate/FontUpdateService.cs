@@ -15,7 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {

@@ -7,7 +7,7 @@ using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Update;
 using Bribetro.LostArkManager.VoiceUpdate;
 using Bribetro.LostArkManager.VoiceInstall;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {

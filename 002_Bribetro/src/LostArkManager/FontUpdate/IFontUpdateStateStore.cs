@@ -6,7 +6,7 @@
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web.Script.Serialization;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.VoiceUpdate;
 

@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.Update
 {

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 using Bribetro.LostArkManager.VoiceInstall;
 using Bribetro.LostArkManager.VoiceUpdate;
 

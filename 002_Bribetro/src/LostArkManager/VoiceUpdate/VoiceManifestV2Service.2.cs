@@ -7,7 +7,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 using Bribetro.LostArkManager.VoiceInstall;
 
 namespace Bribetro.LostArkManager.VoiceUpdate

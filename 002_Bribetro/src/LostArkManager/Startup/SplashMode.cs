@@ -1,7 +1,7 @@
 /*
  * Names the three splash screen modes, with their integer values pinned explicitly.
  */
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal enum SplashMode
     {

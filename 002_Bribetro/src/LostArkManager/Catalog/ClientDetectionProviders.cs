@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Principal;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     internal enum ClientDirectoryWriteCapability
     {

@@ -8,7 +8,7 @@ using System.IO;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal static class ClientRootPathSafety
     {

@@ -8,7 +8,7 @@ using System.IO;
 using System.Text;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal sealed class ClientRootSettingsStore
     {

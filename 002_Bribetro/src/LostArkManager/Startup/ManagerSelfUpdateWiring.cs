@@ -11,7 +11,7 @@ using System.IO;
 using Bribetro.LostArkManager.Update;
 using Bribetro.LostArkManager.Download;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     // 桌面 outer confirmation flow 的可测服务层（唯一构造点原则）：
     // 确认步骤必须构造 *同一个* ManagerReleaseV1 身份给下载计划，

@@ -5,7 +5,7 @@
  */
 using System.Drawing;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal static class SplashCharacterArt
     {

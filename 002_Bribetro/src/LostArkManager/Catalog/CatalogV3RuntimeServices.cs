@@ -14,7 +14,7 @@ using System.IO;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Install;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     /// <summary>
     /// Holds one catalog and one client guard for its whole lifetime; both are required.

@@ -4,9 +4,9 @@
  */
 using System.Collections.Generic;
 using System.Security.Principal;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal enum ClientRootCandidateSource
     {

@@ -14,7 +14,7 @@ using System.Reflection;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     internal sealed class ClientInstallGuard
     {

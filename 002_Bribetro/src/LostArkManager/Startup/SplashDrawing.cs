@@ -15,14 +15,14 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using Bribetro.LostArkManager;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.Update;
 using Bribetro.LostArkManager.VoiceInstall;
 using Bribetro.LostArkManager.VoiceUpdate;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     internal static class SplashDrawing
     {

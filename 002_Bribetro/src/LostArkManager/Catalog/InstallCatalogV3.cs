@@ -1,12 +1,12 @@
 /*
  * Holds the embedded install catalog v3 as plain data: its fixed policy fields, the font client
  * gate and the three component records. CatalogV3Loader fills these from the pinned resource;
- * Phase2cRuntimeServices checks every field before any download or font install uses them.
+ * CatalogV3InstallAdapter checks every field before any download or font install uses them.
  */
 using System;
 using System.Collections.Generic;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     internal sealed class InstallCatalogV3
     {
