@@ -219,11 +219,11 @@ namespace Bribetro.LostArkManager.Update
                 return result;
             }
             // 原子互换：旧版换回原地址，被换下的新版落到旁路文件，随后尽力删除。
-            string bleed = targetPath + ".discard." + Guid.NewGuid().ToString("N");
+            string discardPath = targetPath + ".discard." + Guid.NewGuid().ToString("N");
             try
             {
-                File.Replace(oldPath, targetPath, bleed, false);
-                TryDelete(bleed);
+                File.Replace(oldPath, targetPath, discardPath, false);
+                TryDelete(discardPath);
             }
             catch (IOException e) { result.Outcome = SelfUpdateApplyOutcome.RollbackFailed; result.Reason = "rollback-replace-failed:" + e.Message; return result; }
             catch (UnauthorizedAccessException e) { result.Outcome = SelfUpdateApplyOutcome.RollbackFailed; result.Reason = "rollback-replace-denied:" + e.Message; return result; }
