@@ -54,14 +54,14 @@ namespace Bribetro.LostArkManager.Update
                 // 安装位置不存在时不启动任何东西。
                 result.Outcome = SelfUpdateStartupOutcome.RedirectedToInstalledCopy;
                 result.MainWindowSuppressed = true;
-                string raw;
-                SelfUpdateTicket extTicket = SelfUpdateTicketStore.Read(paths, out raw);
-                string target = extTicket == null ? null : SafeFullPath(extTicket.TargetPath);
+                string redirectReadError;
+                SelfUpdateTicket redirectTicket = SelfUpdateTicketStore.Read(paths, out redirectReadError);
+                string target = redirectTicket == null ? null : SafeFullPath(redirectTicket.TargetPath);
                 // Without an installed file there is nothing to hand over to; the copy still has
-                // its main window suppressed and exits with the raw ticket text as evidence.
+                // its main window suppressed and exits with the ticket read error as evidence.
                 if (target == null || !File.Exists(target))
                 {
-                    result.Reason = "pending-copy-without-installed-target:" + raw;
+                    result.Reason = "pending-copy-without-installed-target:" + redirectReadError;
                     return result;
                 }
 
@@ -94,13 +94,13 @@ namespace Bribetro.LostArkManager.Update
                 return result;
             }
 
-            string rawBody;
-            SelfUpdateTicket ticket = SelfUpdateTicketStore.Read(paths, out rawBody);
+            string readError;
+            SelfUpdateTicket ticket = SelfUpdateTicketStore.Read(paths, out readError);
             if (ticket == null)
             {
                 result.Outcome = SelfUpdateStartupOutcome.Unreadable;
-                // For an unreadable ticket the raw body becomes the reason and nothing is touched.
-                result.Reason = rawBody;
+                // For an unreadable ticket the read error becomes the reason and nothing is touched.
+                result.Reason = readError;
                 return result;
             }
 
@@ -249,7 +249,7 @@ namespace Bribetro.LostArkManager.Update
 
         // 目标替换尚未执行。只有 .old 不存在、helper 已不在时才允许取消；
         // .new 若存在，必须能证明只是本次 pending 载荷的副本。
-        private static SelfUpdateStartupResult CancelBeforeReplace(SelfUpdatePaths paths, ISelfUpdateHost host, SelfUpdateTestHooks hooks, SelfUpdateTicket ticket, string targetPath, string newPath, string oldPath, string sNew, SelfUpdateStartupResult result)
+        private static SelfUpdateStartupResult CancelBeforeReplace(SelfUpdatePaths paths, ISelfUpdateHost host, SelfUpdateTestHooks hooks, SelfUpdateTicket ticket, string targetPath, string newPath, string oldPath, string shaNew, SelfUpdateStartupResult result)
         {
             // An existing .old beside an unchanged target does not fit a plain "not started"
             // state, so cancelling is refused.
@@ -269,7 +269,7 @@ namespace Bribetro.LostArkManager.Update
             string why;
             // A foreign .new is never deleted; the transaction stays blocked until it can be shown
             // to be a copy of this ticket's payload.
-            if (File.Exists(newPath) && !IsOwnedStagedFile(newPath, ticket, sNew, hooks, out why))
+            if (File.Exists(newPath) && !IsOwnedStagedFile(newPath, ticket, shaNew, hooks, out why))
             {
                 result.Reason = "consumed-staged-file-not-provably-ours:" + why;
                 return result;
@@ -297,7 +297,7 @@ namespace Bribetro.LostArkManager.Update
 
         // 当前 target 已等于声明的新版本：先确认回滚证据（.old 存在且哈希等于声明旧版本），
         // 再写 awaiting，版本号相符时写 confirmed。任何一步失败 → Degraded。
-        private static SelfUpdateStartupResult RecoverAfterReplace(SelfUpdatePaths paths, ISelfUpdateHost host, SelfUpdateTestHooks hooks, SelfUpdateTicket ticket, string targetPath, string oldPath, string sOld, SelfUpdateStartupResult result)
+        private static SelfUpdateStartupResult RecoverAfterReplace(SelfUpdatePaths paths, ISelfUpdateHost host, SelfUpdateTestHooks hooks, SelfUpdateTicket ticket, string targetPath, string oldPath, string shaOld, SelfUpdateStartupResult result)
         {
             string reasonOld;
             // The .old file is the only rollback copy, so it has to exist, be safe and match the
@@ -312,10 +312,10 @@ namespace Bribetro.LostArkManager.Update
             string actualOld;
             try { actualOld = SelfUpdateAtomicFile.Sha256OfFile(oldPath); }
             catch (IOException ex) { result.Degraded = true; result.Reason = "consumed-target-old-digest-failed:" + ex.Message; return result; }
-            if (!string.Equals(actualOld, sOld, StringComparison.Ordinal))
+            if (!string.Equals(actualOld, shaOld, StringComparison.Ordinal))
             {
                 result.Degraded = true;
-                result.Reason = "consumed-target-old-digest-mismatch:" + Short(actualOld) + "!=" + Short(sOld);
+                result.Reason = "consumed-target-old-digest-mismatch:" + Short(actualOld) + "!=" + Short(shaOld);
                 return result;
             }
 
@@ -344,7 +344,7 @@ namespace Bribetro.LostArkManager.Update
         }
 
         // .new 只有在能证明是本次 pending 载荷的完整副本或前缀时才算我们的；拿不到证据 → 不删。
-        private static bool IsOwnedStagedFile(string newPath, SelfUpdateTicket ticket, string sNew, SelfUpdateTestHooks hooks, out string reason)
+        private static bool IsOwnedStagedFile(string newPath, SelfUpdateTicket ticket, string shaNew, SelfUpdateTestHooks hooks, out string reason)
         {
             if (!SelfUpdatePathSafety.IsSafeRegularFile(newPath, "target.new", hooks, out reason))
             {
@@ -362,7 +362,7 @@ namespace Bribetro.LostArkManager.Update
                 string actualSha;
                 try { actualSha = SelfUpdateAtomicFile.Sha256OfFile(newPath); }
                 catch (IOException ex) { reason = "digest:" + ex.Message; return false; }
-                if (string.Equals(actualSha, sNew, StringComparison.Ordinal))
+                if (string.Equals(actualSha, shaNew, StringComparison.Ordinal))
                 {
                     reason = "complete-staged-copy";
                     return true;
@@ -391,7 +391,7 @@ namespace Bribetro.LostArkManager.Update
             catch (IOException ex) { reason = "pending-digest:" + ex.Message; return false; }
             // The pending payload is hashed again first, so a prefix match only counts against the
             // exact content the ticket names.
-            if (!string.Equals(pendingSha, sNew, StringComparison.Ordinal))
+            if (!string.Equals(pendingSha, shaNew, StringComparison.Ordinal))
             {
                 reason = "pending-payload-no-longer-matches-ticket";
                 return false;
@@ -420,18 +420,18 @@ namespace Bribetro.LostArkManager.Update
             using (FileStream left = new FileStream(candidate, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan))
             using (FileStream right = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan))
             {
-                byte[] left64 = new byte[64 * 1024];
-                byte[] right64 = new byte[64 * 1024];
+                byte[] leftBuffer = new byte[64 * 1024];
+                byte[] rightBuffer = new byte[64 * 1024];
                 long remaining = length;
                 while (remaining > 0L)
                 {
                     // The chunk is at most 64 KiB, so the cast to int cannot overflow.
-                    int toRead = checked((int)Math.Min((long)left64.Length, remaining));
+                    int toRead = checked((int)Math.Min(leftBuffer.Length, remaining));
                     // Either stream ending early counts as not a prefix; a short source can never
                     // prove a longer candidate.
-                    if (!ReadExactly(left, left64, toRead) || !ReadExactly(right, right64, toRead)) return false;
+                    if (!ReadExactly(left, leftBuffer, toRead) || !ReadExactly(right, rightBuffer, toRead)) return false;
                     int index;
-                    for (index = 0; index < toRead; index = checked(index + 1)) if (left64[index] != right64[index]) return false;
+                    for (index = 0; index < toRead; index = checked(index + 1)) if (leftBuffer[index] != rightBuffer[index]) return false;
                     remaining = checked(remaining - toRead);
                 }
                 return true;
