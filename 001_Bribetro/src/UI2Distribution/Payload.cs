@@ -129,7 +129,7 @@ namespace Bribetro.UI2Distribution
                                             throw new InvalidDataException("Unexpected archive entry");
                                         string rel = entry.FullName.Replace('/', Path.DirectorySeparatorChar), final = Path.Combine(partial, rel);
                                         staging.EnsureDirectory(Path.GetDirectoryName(final));
-                                        using (var source_stream = entry.Open())
+                                        using (var entryStream = entry.Open())
                                         using (var target = new FileStream(final, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                                         {
                                             // Checking the fresh handle right after CreateNew
@@ -142,7 +142,7 @@ namespace Bribetro.UI2Distribution
                                             // an entry whose declared size understates its real
                                             // stream fails at most 64 KiB past the limit instead
                                             // of filling the disk.
-                                            while ((read = source_stream.Read(buffer, 0, buffer.Length)) > 0) { copied += read; if (copied > expected.size) throw new InvalidDataException("Oversized archive entry"); target.Write(buffer, 0, read); }
+                                            while ((read = entryStream.Read(buffer, 0, buffer.Length)) > 0) { copied += read; if (copied > expected.size) throw new InvalidDataException("Oversized archive entry"); target.Write(buffer, 0, read); }
                                             // Flush(true) pushes the bytes to disk before the
                                             // directory is committed, so a crash after the move
                                             // cannot leave a committed package holding unwritten

@@ -103,17 +103,17 @@ namespace Bribetro.UI2Distribution
                     return applied.Success ? 0 : 12;
                 }
 
-                string stranger;
+                string fileVersion;
                 // If the file at our own path is already a different version, this process exits
                 // quietly and leaves start-up to that newer file.
                 if (Bribetro.LostArkManager.Update.SelfUpdateStartup
                     .ReplacedWhileStarting(identity.SelfExecutablePath,
                                            identity.SelfVersion,
-                                           out stranger))
+                                           out fileVersion))
                 {
                     Record(root, "replaced-while-starting",
                         "running " + identity.SelfVersion
-                        + ", the file at this path is " + stranger);
+                        + ", the file at this path is " + fileVersion);
                     return 0;
                 }
 
