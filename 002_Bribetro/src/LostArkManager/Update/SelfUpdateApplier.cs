@@ -180,7 +180,7 @@ namespace Bribetro.LostArkManager.Update
         /// </summary>
         internal static bool TryDelete(string path)
         {
-            return TryDelete(path, (SelfUpdateTestHooks)null);
+            return TryDelete(path, null);
         }
 
         internal static bool TryDelete(string path, SelfUpdateTestHooks hooks)

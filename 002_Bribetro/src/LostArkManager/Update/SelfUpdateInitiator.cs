@@ -64,34 +64,34 @@ namespace Bribetro.LostArkManager.Update
             SelfUpdatePrepareResult result = new SelfUpdatePrepareResult();
 
             // —— 已有 helper 正在应用更新时不再登记。——
-            string sentinelReason;
+            string readError;
             // A missing or unreadable ticket is treated as no earlier transaction and may be
             // overwritten below.
-            SelfUpdateTicket sentinelTicket = SelfUpdateTicketStore.Read(paths, out sentinelReason);
+            SelfUpdateTicket existingTicket = SelfUpdateTicketStore.Read(paths, out readError);
             // A live helper holding a consumed or awaiting ticket is still applying, and this is
             // reported separately from a stalled transaction.
-            if (sentinelTicket != null && sentinelTicket.HasHelperPid && host.IsProcessAlive(sentinelTicket.HelperPid))
+            if (existingTicket != null && existingTicket.HasHelperPid && host.IsProcessAlive(existingTicket.HelperPid))
             {
-                if (sentinelTicket.State == SelfUpdateTicketState.Consumed ||
-                    sentinelTicket.State == SelfUpdateTicketState.AwaitingConfirmation)
+                if (existingTicket.State == SelfUpdateTicketState.Consumed ||
+                    existingTicket.State == SelfUpdateTicketState.AwaitingConfirmation)
                 {
                     result.Outcome = SelfUpdatePrepareOutcome.UpdateAlreadyInProgress;
-                    result.Reason = "helper-alive:" + sentinelTicket.HelperPid.ToString(CultureInfo.InvariantCulture);
+                    result.Reason = "helper-alive:" + existingTicket.HelperPid.ToString(CultureInfo.InvariantCulture);
                     return result;
                 }
             }
 
             // —— 仍有未决交易时不覆盖票据。——
-            if (sentinelTicket != null &&
-                (sentinelTicket.State == SelfUpdateTicketState.Consumed ||
-                 sentinelTicket.State == SelfUpdateTicketState.AwaitingConfirmation))
+            if (existingTicket != null &&
+                (existingTicket.State == SelfUpdateTicketState.Consumed ||
+                 existingTicket.State == SelfUpdateTicketState.AwaitingConfirmation))
             {
                 // The same states with no live helper mean a transaction stopped after
                 // consumption; overwriting the ticket would lose the record of a possibly
                 // half-done replacement. Issued and Confirmed tickets fall through and are
                 // replaced.
                 result.Outcome = SelfUpdatePrepareOutcome.UnresolvedTransaction;
-                result.Reason = "unresolved-transaction:" + SelfUpdateTicketStore.StateText(sentinelTicket.State);
+                result.Reason = "unresolved-transaction:" + SelfUpdateTicketStore.StateText(existingTicket.State);
                 return result;
             }
 
