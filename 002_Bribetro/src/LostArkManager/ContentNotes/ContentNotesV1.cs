@@ -257,9 +257,9 @@ namespace Bribetro.LostArkManager.ContentNotes
             {
                 throw new InvalidDataException("更新说明顶层必须正好是 schemaVersion、kind、font、voice");
             }
-            JsonNumber version = document["schemaVersion"] as JsonNumber;
+            JsonNumber schemaVersion = document["schemaVersion"] as JsonNumber;
             // The raw number text is compared, so only the literal 1 passes.
-            if (version == null || !version.IsInteger || version.Raw != "1")
+            if (schemaVersion == null || !schemaVersion.IsInteger || schemaVersion.Raw != "1")
             {
                 throw new InvalidDataException("更新说明 schemaVersion 必须为 1");
             }
