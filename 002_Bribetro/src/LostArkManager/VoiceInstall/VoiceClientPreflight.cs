@@ -17,7 +17,7 @@ using System.Text;
 namespace Bribetro.LostArkManager.VoiceInstall
 {
     /// <summary>
-    /// WD-003 client and environment validation. Every blocking check runs BEFORE
+    /// Client and environment validation. Every blocking check runs BEFORE
     /// any write. A version mismatch is a warning requiring confirmation, not a
     /// silent success.
     /// </summary>

@@ -37,7 +37,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
         internal string VolumeRoot = string.Empty;
     }
 
-    // WD-016: how much disk space the manager consumes. Shown separately from the
+    // How much disk space the manager consumes. Shown separately from the
     // Lost Ark live Russian voice footprint and is never attributed to the game.
     internal sealed class VoiceDiskBudgetReport
     {
@@ -52,7 +52,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
         /// </summary>
         internal long ManagerTotalBytes;
         internal readonly List<VoiceVolumeBudget> Volumes = new List<VoiceVolumeBudget>();
-        // Per-volume required budgets and availability (WD-007).
+        // Per-volume required budgets and availability.
         internal bool Sufficient = true;
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
     }
 
     /// <summary>
-    /// WD-007 and WD-016 disk accounting. Every comparison is per volume — a different
+    /// Disk accounting. Every comparison is per volume — a different
     /// volume is not interchangeable. Cache and manager backup/cache paths count only
     /// manager-owned files, never a measurement of the live Russian tree.
     /// </summary>
@@ -233,7 +233,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             }
         }
 
-        // WD-016 on-demand directory measurement. Sums the sizes of the files
+        // On-demand directory measurement. Sums the sizes of the files
         // actually present under the given root.
         internal static long MeasureTree(string root)
         {
