@@ -221,7 +221,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 // CopyFlushed opens the destination with CreateNew, so an existing file of that
                 // name makes the copy fail instead of being overwritten.
                 CopyFlushed(livePath, backupStage);
-                Invoke(hooks == null ? (Action)null : hooks.AfterBackupStaged);
+                Invoke(hooks == null ? null : hooks.AfterBackupStaged);
                 // Checks the live file again after the copy; if it changed during the copy, the
                 // stage could hold a mix and is rejected.
                 RequireBefore(record, livePath);
@@ -232,7 +232,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 File.Move(backupStage, backupPath);
                 RequireIdentity(backupPath, originalBytes, liveSha, "备份文件");
                 result.BackupCaptured = true;
-                Invoke(hooks == null ? (Action)null : hooks.AfterBackupCommitted);
+                Invoke(hooks == null ? null : hooks.AfterBackupCommitted);
             }
             // 模拟断电必须向上抛出，不能被当作普通失败处理。
             catch (VoiceSimulatedTerminationException)
@@ -261,7 +261,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             {
                 WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.MetaBackupCommitted, liveSha, spec.TargetSha256, stamp);
                 store.WriteRecord(backup);
-                Invoke(hooks == null ? (Action)null : hooks.AfterMetaBackupCommitted);
+                Invoke(hooks == null ? null : hooks.AfterMetaBackupCommitted);
             }
             catch (VoiceSimulatedTerminationException)
             {
@@ -311,7 +311,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 // The staged copy is checked against the expected size and hash before it can
                 // replace anything.
                 RequireIdentity(liveStage, spec.TargetBytes, spec.TargetSha256, "live stage 文件");
-                Invoke(hooks == null ? (Action)null : hooks.AfterLiveStaged);
+                Invoke(hooks == null ? null : hooks.AfterLiveStaged);
                 WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.LiveReplacePending, record.OriginalSha256, spec.TargetSha256, stamp);
                 RequireBefore(record, livePath);
                 // The backup is checked again just before the original is overwritten; a missing
@@ -360,7 +360,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             // The .bak copy is no longer needed because the original is held in the verified
             // backup.
             TryDelete(replaceBackup);
-            Invoke(hooks == null ? (Action)null : hooks.AfterLiveCommitted);
+            Invoke(hooks == null ? null : hooks.AfterLiveCommitted);
 
             // Moves the pending hash into LastWritten and clears the pending fields (-1/null), the
             // transition flag and the stored previous record.
@@ -723,7 +723,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 if (hooks != null && hooks.FailPendingIntentWrite)
                     throw new IOException("fixture: 模拟 pendingWrite 落盘失败");
                 store.WriteRecord(record);
-                Invoke(hooks == null ? (Action)null : hooks.AfterPendingIntent);
+                Invoke(hooks == null ? null : hooks.AfterPendingIntent);
                 return true;
             }
             catch (VoiceSimulatedTerminationException) { throw; }
