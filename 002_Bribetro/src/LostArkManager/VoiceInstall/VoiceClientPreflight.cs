@@ -92,7 +92,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 return result;
             }
             result.RussianRoot = paths.RussianRoot;
-            string volumeParent;
+            string wwiseRoot;
             try
             {
                 if (!Directory.Exists(paths.ClientRoot))
@@ -101,8 +101,8 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 }
                 // The parent of RussianRoot must exist even when RussianRoot itself does not,
                 // because the parent is where the folder would be created and probed.
-                volumeParent = Path.GetDirectoryName(paths.RussianRoot);
-                if (!Directory.Exists(volumeParent))
+                wwiseRoot = Path.GetDirectoryName(paths.RussianRoot);
+                if (!Directory.Exists(wwiseRoot))
                 {
                     return Block(result, "wwise-root-missing");
                 }
@@ -114,7 +114,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 {
                     // A missing RussianRoot is probed at its parent, where it would have to be
                     // created; an existing one is probed directly.
-                    if (requireWritable && !IsDirectoryWritable(volumeParent))
+                    if (requireWritable && !IsDirectoryWritable(wwiseRoot))
                     {
                         return Block(result, "wwise-root-not-writable");
                     }
@@ -173,8 +173,8 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 byte[] bytes = File.ReadAllBytes(versionFile);
                 // With throwOnInvalidBytes set to false, malformed UTF-8 decodes to U+FFFD instead
                 // of throwing, and the printable-ASCII filter below then drops that character.
-                UTF8Encoding strict = new UTF8Encoding(false, false);
-                string text = strict.GetString(bytes).Trim();
+                UTF8Encoding utf8 = new UTF8Encoding(false, false);
+                string text = utf8.GetString(bytes).Trim();
                 StringBuilder sanitised = new StringBuilder(text.Length);
                 // Keeps only characters from 0x20 to 0x7E and stops after 64 are kept, so
                 // newlines, control characters and non-ASCII never reach the warning text.

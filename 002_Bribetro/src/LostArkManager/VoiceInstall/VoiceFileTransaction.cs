@@ -248,19 +248,19 @@ namespace Bribetro.LostArkManager.VoiceInstall
             }
 
             // Cloned so the record passed in stays unchanged as the reference for rollback.
-            VoiceRecoveryRecord backup = record.Clone();
-            backup.Phase = VoiceRecoveryPhase.BackupCommitted;
-            backup.HadOriginal = true;
-            backup.OriginalBytes = originalBytes;
-            backup.OriginalSha256 = liveSha;
+            VoiceRecoveryRecord backupCommitted = record.Clone();
+            backupCommitted.Phase = VoiceRecoveryPhase.BackupCommitted;
+            backupCommitted.HadOriginal = true;
+            backupCommitted.OriginalBytes = originalBytes;
+            backupCommitted.OriginalSha256 = liveSha;
             // Same fallback as when the backup path was built, so the record names the file just
             // written.
-            backup.BackupRelPath = record.BackupRelPath ?? spec.RelativePath;
-            backup.UpdatedAtUtc = stamp;
+            backupCommitted.BackupRelPath = record.BackupRelPath ?? spec.RelativePath;
+            backupCommitted.UpdatedAtUtc = stamp;
             try
             {
                 WriteJournal(VoiceJournalOperation.Update, spec.RelativePath, VoiceJournalStep.MetaBackupCommitted, liveSha, spec.TargetSha256, stamp);
-                store.WriteRecord(backup);
+                store.WriteRecord(backupCommitted);
                 Invoke(hooks == null ? null : hooks.AfterMetaBackupCommitted);
             }
             catch (VoiceSimulatedTerminationException)
@@ -273,7 +273,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 // back.
                 return Fail(result, "meta-backup-committed-failed", exception.Message);
             }
-            return LivePhase(spec, result, backup, livePath, stamp, true);
+            return LivePhase(spec, result, backupCommitted, livePath, stamp, true);
         }
 
         /// <summary>
@@ -642,9 +642,9 @@ namespace Bribetro.LostArkManager.VoiceInstall
         private int CleanStageResidue(List<VoiceRecoveryEntry> entries)
         {
             int removed = 0;
-            for (int scan = 0; scan < entries.Count; scan++)
+            for (int i = 0; i < entries.Count; i++)
             {
-                VoiceRecoveryEntry entry = entries[scan];
+                VoiceRecoveryEntry entry = entries[i];
                 if (entry.RelativePath == null) continue;
                 string target;
                 try { target = store.Paths.LivePathFor(entry.RelativePath); }
@@ -656,14 +656,14 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 try { residues = Directory.GetFiles(directory, leaf + ".*"); }
                 catch (IOException) { continue; }
                 catch (UnauthorizedAccessException) { continue; }
-                for (int scan2 = 0; scan2 < residues.Length; scan2++)
+                for (int j = 0; j < residues.Length; j++)
                 {
-                    string name = Path.GetFileName(residues[scan2]);
+                    string name = Path.GetFileName(residues[j]);
                     // 只接管本格式创建的 .tmp.*/.bak.* 候选，绝不删除用户原版资产。
                     string suffix = name.Substring(leaf.Length);
                     if (IsOwnedResidueSuffix(suffix))
                     {
-                        try { File.Delete(residues[scan2]); removed++; }
+                        try { File.Delete(residues[j]); removed++; }
                         catch (IOException) { }
                         catch (UnauthorizedAccessException) { }
                     }
@@ -686,9 +686,9 @@ namespace Bribetro.LostArkManager.VoiceInstall
             }
             string hex = suffix.Substring(5);
             if (hex.Length != 32) return false;
-            for (int scan = 0; scan < hex.Length; scan++)
+            for (int i = 0; i < hex.Length; i++)
             {
-                char c = hex[scan];
+                char c = hex[i];
                 if ((c < '0' || c > '9') && (c < 'a' || c > 'f'))
                 {
                     return false;

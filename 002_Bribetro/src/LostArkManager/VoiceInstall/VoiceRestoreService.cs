@@ -523,13 +523,13 @@ namespace Bribetro.LostArkManager.VoiceInstall {
                 if (targetExists) {
                     // The existing target is opened and validated through NativeFileSafety, and
                     // the handle is closed again before File.Replace runs.
-                    FileStream open = new FileStream(targetPath, FileMode.Open, FileAccess.Read,
+                    FileStream stream = new FileStream(targetPath, FileMode.Open, FileAccess.Read,
                         FileShare.Read, 4096, FileOptions.None);
                     try {
-                        NativeFileSafety.ValidateOpenFile(open, targetPath, "恢复目标文件");
+                        NativeFileSafety.ValidateOpenFile(stream, targetPath, "恢复目标文件");
                     } finally {
-                        if (open != null) {
-                            open.Dispose();
+                        if (stream != null) {
+                            stream.Dispose();
                         }
                     }
                     preserve = targetPath + ".bak." + Guid.NewGuid().ToString("N");
