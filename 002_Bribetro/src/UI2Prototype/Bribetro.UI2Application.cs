@@ -86,7 +86,7 @@ internal sealed class ProgramUpdateOperations:IDisposable
     if(!state.enabled) throw new InvalidOperationException("OUTER_DISTRIBUTION_REQUIRED");
     if(stopping) throw new InvalidOperationException("CLOSE_PENDING");
   }
-  private void Idle() { RequireEnabled();if(Busy) throw new InvalidOperationException("TASK_ACTIVE");}
+  private void RequireIdle() { RequireEnabled();if(Busy) throw new InvalidOperationException("TASK_ACTIVE");}
   /// <summary>
   /// Checked arithmetic makes a revision overflow throw instead of wrapping. Handlers receive a
   /// copy and run while the lock is held.
@@ -108,7 +108,7 @@ internal sealed class ProgramUpdateOperations:IDisposable
   }
   internal void Check() {
     lock(sync) {
-      Idle();release=null;pendingPath=null;state.targetVersion="";state.source="";
+      RequireIdle();release=null;pendingPath=null;state.targetVersion="";state.source="";
       // A fresh operation id invalidates ids held by the page from any earlier check.
       state.operationId=Guid.NewGuid().ToString("N");state.totalBytes=state.completedBytes=0;
       Phase("Checking","正在检查可信程序更新清单…");
@@ -155,10 +155,10 @@ internal sealed class ProgramUpdateOperations:IDisposable
     if(persisted!=null&&persisted.Ordinal==current.Ordinal&&persisted.PayloadSha256!=current.PayloadSha256)
       throw new InvalidOperationException("BASELINE_ORDINAL_IDENTITY_CHANGED");
   }
-  private void Operation(string id) { RequireEnabled();if(string.IsNullOrEmpty(id)||id!=state.operationId)throw new InvalidOperationException("OPERATION_MISMATCH");}
+  private void RequireOperation(string id) { RequireEnabled();if(string.IsNullOrEmpty(id)||id!=state.operationId)throw new InvalidOperationException("OPERATION_MISMATCH");}
   internal void Download(string id) {
     lock(sync) {
-      Idle();Operation(id);
+      RequireIdle();RequireOperation(id);
       if(state.phase!="Available"||release==null)throw new InvalidOperationException("CHECK_REQUIRED");
       RequireAccepted();string active;
       // An existing blocking ticket under the update paths stops a new download, and its text
@@ -216,16 +216,16 @@ internal sealed class ProgramUpdateOperations:IDisposable
     } catch(Exception error){lock(sync)Phase("Failed","程序包复核失败："+error.Message);}
     finally{settled.TrySetResult(true);}
   }
-  internal void Pause(string id) {lock(sync) { Operation(id);if(!state.canPause)throw new InvalidOperationException("INVALID_PHASE");Phase("Pausing","正在等待下载引擎暂停…");runner.Pause();}}
+  internal void Pause(string id) {lock(sync) { RequireOperation(id);if(!state.canPause)throw new InvalidOperationException("INVALID_PHASE");Phase("Pausing","正在等待下载引擎暂停…");runner.Pause();}}
   /// <summary>
   /// A resume re-checks the stored release and rearms the close signal until the runner pauses or
   /// finishes again.
   /// </summary>
-  internal void Resume(string id) {lock(sync) { Operation(id);if(!state.canResume)throw new InvalidOperationException("INVALID_PHASE");RequireAccepted();settled=new TaskCompletionSource<bool>();Phase("Preparing","正在重新验证断点…");runner.Resume();}}
-  internal void Cancel(string id) {lock(sync) { Operation(id);if(!state.canCancel)throw new InvalidOperationException("INVALID_PHASE");cancelling=true;settled=new TaskCompletionSource<bool>();Phase("Cancelling","正在等待下载取消与缓存收尾…");runner.Cancel();}}
+  internal void Resume(string id) {lock(sync) { RequireOperation(id);if(!state.canResume)throw new InvalidOperationException("INVALID_PHASE");RequireAccepted();settled=new TaskCompletionSource<bool>();Phase("Preparing","正在重新验证断点…");runner.Resume();}}
+  internal void Cancel(string id) {lock(sync) { RequireOperation(id);if(!state.canCancel)throw new InvalidOperationException("INVALID_PHASE");cancelling=true;settled=new TaskCompletionSource<bool>();Phase("Cancelling","正在等待下载取消与缓存收尾…");runner.Cancel();}}
   internal void Prepare(string id,string session) {
     lock(sync) {
-      Idle();Operation(id);
+      RequireIdle();RequireOperation(id);
       if(state.phase!="Ready"||string.IsNullOrEmpty(session))throw new InvalidOperationException("VERIFIED_UPDATE_REQUIRED");
       // The session is recorded before the worker starts, so a reload or decline during
       // preparation returns the phase to Ready.
@@ -247,13 +247,13 @@ internal sealed class ProgramUpdateOperations:IDisposable
       });
     }
   }
-  private void Token(string token,string session) {
+  private void RequireConfirmation(string token,string session) {
     RequireEnabled();if(state.phase!="AwaitingConfirmation"||string.IsNullOrEmpty(token)||
       token!=state.confirmationToken||session!=confirmationSession)throw new InvalidOperationException("STALE_UPDATE_CONFIRMATION");
     // An expired confirmation resets to Ready and publishes that state before throwing.
     if(identity.UtcNow>expires) { state.confirmationToken="";Phase("Ready","更新确认已过期，请重新核对。");throw new InvalidOperationException("EXPIRED_UPDATE_CONFIRMATION");}
   }
-  internal void Decline(string token,string session){lock(sync) {Token(token,session);state.confirmationToken="";confirmationSession=null;Phase("Ready","已取消更新确认，程序未替换。");}}
+  internal void Decline(string token,string session){lock(sync) {RequireConfirmation(token,session);state.confirmationToken="";confirmationSession=null;Phase("Ready","已取消更新确认，程序未替换。");}}
   internal void InvalidateSession() {
     lock(sync) { confirmationSession=null; if(state.awaitingConfirmation) { state.confirmationToken=""; Phase("Ready","页面已重载，旧更新确认失效。程序未替换。"); } }
   }
@@ -261,7 +261,7 @@ internal sealed class ProgramUpdateOperations:IDisposable
     lock(sync) {
       // The token and session are cleared before the worker starts, so a repeated Confirm fails as
       // stale.
-      Token(token,session);state.confirmationToken="";confirmationSession=null;Phase("Applying","正在准备原更新票据与 helper…");
+      RequireConfirmation(token,session);state.confirmationToken="";confirmationSession=null;Phase("Applying","正在准备原更新票据与 helper…");
       work=Task.Run(()=> {
         try {
           // The package is verified again outside the lock because time has passed since Prepare.
