@@ -132,7 +132,7 @@ namespace Bribetro.UI2Prototype {
                 if (replies.TryGetValue(id, out cached)) { log.Write("duplicateRequest", new { id, type }); host.SendJson(cached); return; }
                 // A missing payload counts as an empty object; a payload that is present but not
                 // an object is refused.
-                object raw_payload; Dictionary<string, object> p = m.TryGetValue("payload", out raw_payload) ? raw_payload as Dictionary<string, object> : new Dictionary<string, object>(); if (p == null) { Reject(id, "INVALID_PAYLOAD"); return; }
+                object rawPayload; Dictionary<string, object> p = m.TryGetValue("payload", out rawPayload) ? rawPayload as Dictionary<string, object> : new Dictionary<string, object>(); if (p == null) { Reject(id, "INVALID_PAYLOAD"); return; }
                 // Admission comes before the handler runs, so an id is used up even if the handler
                 // then throws; because failures are never cached, a retry with that id is refused
                 // as stale.
@@ -157,7 +157,7 @@ namespace Bribetro.UI2Prototype {
                     case "confirmProgramUpdate": case "declineProgramUpdate":
                         host.RequireProgramUpdateCommand(); if (!Keys(p, "token") || string.IsNullOrEmpty(StringValue(p, "token"))) throw new InvalidOperationException("INVALID_PAYLOAD"); if (type == "confirmProgramUpdate") host.ProgramUpdates.Confirm(StringValue(p, "token"), SessionId); else host.ProgramUpdates.Decline(StringValue(p, "token"), SessionId); result = host.ProgramUpdateState; break;
                     case "getVersion": Empty(p); result = new { hostVersion = host.HostVersion, assemblyName = "BRIBETRO.Manager.UI2B2Prototype", uiBuild = "b2-m0-integration", bridgeVersion = 1, auditedManagerBaseline = "6.5.8", baselineIsStatic = true }; break;
-                    case "getAppState": Empty(p); result = host.DemoMode ? (object)service.Snapshot() : host.ReadOnlyState; break;
+                    case "getAppState": Empty(p); result = host.DemoMode ? service.Snapshot() : host.ReadOnlyState; break;
                     case "getOperationState": Empty(p); result = service.Snapshot(); break;
                     case "getVoiceInstallState": Empty(p); result = host.VoiceInstallState; break;
                     case "prepareVoiceSampleInstall": case "prepareVoiceInstall":
