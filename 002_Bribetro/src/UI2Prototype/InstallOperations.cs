@@ -123,10 +123,10 @@ namespace Bribetro.UI2Prototype
         }
         internal static FontUpdateClientState ReadInstalled(FileFontUpdateStateStore store)
         {
-            string m = store.StatePathForTest;
+            string statePath = store.StatePathForTest;
             // If the state file exists, opens it read-only and checks the open handle before the
             // store loads it.
-            if (Exists(m, false)) using (var stream = new System.IO.FileStream(m, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) NativeFileSafety.ValidateOpenFile(stream, m, "既有安装状态");
+            if (Exists(statePath, false)) using (var stream = new System.IO.FileStream(statePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) NativeFileSafety.ValidateOpenFile(stream, statePath, "既有安装状态");
             var state = store.Load();
             // A state the store had to ignore as corrupt stops the install instead of being
             // treated as empty.

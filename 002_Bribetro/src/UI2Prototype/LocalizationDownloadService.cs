@@ -195,10 +195,10 @@ namespace Bribetro.UI2Prototype
         // as a failed check.
         private async Task CheckAsync()
         {
-            FontUpdateCheckResult local;
+            FontUpdateCheckResult result;
             try
             {
-                local = await updates.CheckAsync(lifetime.Token)
+                result = await updates.CheckAsync(lifetime.Token)
                     .ConfigureAwait(false);
                 lock (sync)
                 {
@@ -206,24 +206,24 @@ namespace Bribetro.UI2Prototype
                     if (stopping) return;
                     // On an unverified result, check stays null and the offers stay empty from
                     // Check, so Start keeps refusing.
-                    if (!local.HasVerifiedRemote)
+                    if (!result.HasVerifiedRemote)
                     {
                         state.checkStatus = "Failed";
                         state.checkMessage = "检查没有完成：" +
-                            FailureText(local.FallbackReason) + "。请稍后重试。";
+                            FailureText(result.FallbackReason) + "。请稍后重试。";
                     }
                     else
                     {
-                        check = local;
+                        check = result;
                         state.checkStatus = "Verified";
                         state.checkedAtUtc = DateTimeOffset.UtcNow.ToString("o");
-                        state.checkMessage = local.StaleWarning
+                        state.checkMessage = result.StaleWarning
                             ? "更新信息已核对，但它是一年多以前发布的，请留意。"
                             : "更新信息已核对，可以下载。下载后不会自动安装。";
                         // Offers are always listed simplified first, then traditional.
                         state.offers = new[] {
-                            Offer(local.GetTarget("font-zh-cn")),
-                            Offer(local.GetTarget("font-zh-tw")) };
+                            Offer(result.GetTarget("font-zh-cn")),
+                            Offer(result.GetTarget("font-zh-tw")) };
                     }
                     Publish();
                 }

@@ -28,8 +28,8 @@ namespace Bribetro.UI2Prototype
             if (!string.Equals(Path.GetFullPath(path ?? ""), Path.GetFullPath(own),
                 StringComparison.OrdinalIgnoreCase))
             { throw new InvalidOperationException("OUTER_IDENTITY_MISMATCH"); }
-            Version assembly = AssemblyName.GetAssemblyName(path).Version;
-            if (assembly.ToString(3) != version)
+            Version assemblyVersion = AssemblyName.GetAssemblyName(path).Version;
+            if (assemblyVersion.ToString(3) != version)
             { throw new InvalidOperationException("OUTER_VERSION_MISMATCH"); }
             SelfExecutablePath = Path.GetFullPath(path);
             SelfVersion = version;

@@ -307,19 +307,19 @@ namespace Bribetro.UI2Prototype
         /// Owns its Scope, and disposing the confirmation releases it.
         /// </summary>
         private sealed class Confirmation : IDisposable { internal string Token, Session, Kind; internal DateTimeOffset Expires; internal RealInstallScope Scope; internal RealInstallFacts Before; internal FrozenInstallInput Input; public void Dispose() { if (Scope != null) Scope.Dispose(); } }
-        private sealed class Guard : IFontInstallMutationGuard, IFontInstallEntryGuard { private readonly RealInstallService owner; private readonly Confirmation c; private readonly CatalogV3FontMutationGuard original;
-            internal Guard(RealInstallService owner, Confirmation context) { this.owner = owner; c = context; original = new CatalogV3FontMutationGuard(owner.catalog, owner.clientGuard); }
+        private sealed class Guard : IFontInstallMutationGuard, IFontInstallEntryGuard { private readonly RealInstallService owner; private readonly Confirmation confirmation; private readonly CatalogV3FontMutationGuard original;
+            internal Guard(RealInstallService owner, Confirmation context) { this.owner = owner; confirmation = context; original = new CatalogV3FontMutationGuard(owner.catalog, owner.clientGuard); }
             /// <summary>
             /// Called by the transaction under its lock. The paths must equal the confirmed scope
             /// exactly as ordinal strings, and then the full context is read again.
             /// </summary>
-            public void ValidateUnderTransactionLock(FontInstallPaths paths) { if (paths.ClientRoot != c.Scope.Paths.ClientRoot || paths.StateDirectory != c.Scope.Paths.StateDirectory) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); owner.RequireContext(c, true); }
+            public void ValidateUnderTransactionLock(FontInstallPaths paths) { if (paths.ClientRoot != confirmation.Scope.Paths.ClientRoot || paths.StateDirectory != confirmation.Scope.Paths.StateDirectory) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); owner.RequireContext(confirmation, true); }
             /// <summary>
             /// Just before replacement the scope, root and target are checked, and then the catalog
             /// guard runs. For a new install or a restore, the target is hashed again and must
             /// still match what Prepare saw. Other replace kinds skip that hash.
             /// </summary>
-            public void ValidateImmediatelyBeforeReplace(FontInstallReplaceKind kind, string root, string target) { c.Scope.Validate(owner.selected()); if (root != c.Scope.Paths.ClientRoot || target != c.Scope.Paths.TargetPath) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); original.ValidateImmediatelyBeforeReplace(kind, root, target); if (kind == FontInstallReplaceKind.Install || kind == FontInstallReplaceKind.Restore) { FileDigest now = RealInstallFacts.Exists(target, false) ? FontFileDigest.Of(c.Scope.Policy, target, "替换前目标") : null; if (!RealInstallService.SameLive(c.Before.Live, now)) throw new InvalidOperationException("STALE_INSTALL_CONFIRMATION"); } }
+            public void ValidateImmediatelyBeforeReplace(FontInstallReplaceKind kind, string root, string target) { confirmation.Scope.Validate(owner.selected()); if (root != confirmation.Scope.Paths.ClientRoot || target != confirmation.Scope.Paths.TargetPath) throw new InvalidOperationException("INSTALL_SCOPE_MISMATCH"); original.ValidateImmediatelyBeforeReplace(kind, root, target); if (kind == FontInstallReplaceKind.Install || kind == FontInstallReplaceKind.Restore) { FileDigest now = RealInstallFacts.Exists(target, false) ? FontFileDigest.Of(confirmation.Scope.Policy, target, "替换前目标") : null; if (!RealInstallService.SameLive(confirmation.Before.Live, now)) throw new InvalidOperationException("STALE_INSTALL_CONFIRMATION"); } }
         }
     }
 }

@@ -58,8 +58,8 @@ namespace Bribetro.UI2Prototype
                 display = issuedAt.UtcDateTime.ToString("yyyy.MM.dd");
                 // The edition comes from the last two digits of the ordinal. For example, 1203
                 // gives 3 and a suffix, while 1201 and 1200 give none.
-                long second = ordinal % 100;
-                if (second > 1) display += " · 第" + second + "版";
+                long edition = ordinal % 100;
+                if (edition > 1) display += " · 第" + edition + "版";
             }
             return Make("语音对照清单", "韩语", version, display, sha, "voice");
         }
