@@ -23,12 +23,12 @@ namespace Bribetro.UI2Prototype
     {
         /// <summary>真实安装或恢复会替换 live 游戏文件，只能读取变化前核对过的目录。</summary>
         internal static VoiceSampleOperations ForReal(string root,
-            VoicePreparationService downloads, Func<InstallClientSelection> selected)
+            VoicePreparationService preparation, Func<InstallClientSelection> selected)
         {
             // No game-process probe is passed here. Each operation builds a fresh scope for its
             // frozen selection through the factory, so the root is only bound to a directory when
             // Open runs.
-            return new VoiceSampleOperations(downloads, selected, (s) => VoiceOperationScope.ForReal(root, s), null);
+            return new VoiceSampleOperations(preparation, selected, (s) => VoiceOperationScope.ForReal(root, s), null);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Bribetro.UI2Prototype
         private readonly Func<InstallClientSelection> selection;
         private readonly Func<InstallClientSelection, VoiceOperationScope> scopeFactory;
         private readonly VoicePreparationService preparation;
-        private readonly Func<bool> processes;
+        private readonly Func<bool> gameRunning;
         private readonly object sync = new object();
         /// <summary>
         /// Bumped by Prepare, Decline, InvalidateSession and confirmation expiry. A Prepare task
@@ -78,8 +78,8 @@ namespace Bribetro.UI2Prototype
         /// <summary>
         /// Sample mode passes no game-running probe.
         /// </summary>
-        internal VoiceSampleOperations(VoiceSampleScope sample, VoicePreparationService downloads)
-            : this(sample, downloads, null)
+        internal VoiceSampleOperations(VoiceSampleScope sample, VoicePreparationService preparation)
+            : this(sample, preparation, null)
         {
         }
 
@@ -88,10 +88,10 @@ namespace Bribetro.UI2Prototype
         /// state.enabled is never set. A sample always reports generation 1 and its own client
         /// root, so RequireSelection cannot see it change.
         /// </summary>
-        private VoiceSampleOperations(VoiceSampleScope sample, VoicePreparationService downloads,
+        private VoiceSampleOperations(VoiceSampleScope sample, VoicePreparationService preparation,
             Func<bool> gameRunning)
         {
-            this.sample = sample; preparation = downloads; processes = gameRunning;
+            this.sample = sample; this.preparation = preparation; this.gameRunning = gameRunning;
             if (sample != null)
             {
                 scope = VoiceOperationScope.ForSample(sample);
@@ -109,11 +109,11 @@ namespace Bribetro.UI2Prototype
         /// Real-game mode keeps scope null until the first Open, so stateRoot stays unknown until
         /// Facts fills it.
         /// </summary>
-        private VoiceSampleOperations(VoicePreparationService downloads,
+        private VoiceSampleOperations(VoicePreparationService preparation,
             Func<InstallClientSelection> selected, Func<InstallClientSelection, VoiceOperationScope> factory,
             Func<bool> gameRunning)
         {
-            preparation = downloads; selection = selected; scopeFactory = factory; processes = gameRunning;
+            this.preparation = preparation; selection = selected; scopeFactory = factory; this.gameRunning = gameRunning;
             state.enabled = true; state.realGame = true; state.phase = "Idle";
             state.message = "语音安装与受管恢复需单独确认；尚未读取受管记录。";
         }
@@ -330,9 +330,9 @@ namespace Bribetro.UI2Prototype
         private VoiceClientCheckResult Preflight(string kind, VoiceManifestV2 manifest, bool writes = false)
         {
             VoiceClientCheckResult check = kind == "install"
-                ? (writes ? VoiceClientPreflight.ValidateForInstall(scope.Paths, manifest.Version, processes)
-                    : VoiceClientPreflight.ValidateForInstallReadOnly(scope.Paths, manifest.Version, processes))
-                : VoiceClientPreflight.ValidateForRestore(scope.Paths, processes);
+                ? (writes ? VoiceClientPreflight.ValidateForInstall(scope.Paths, manifest.Version, gameRunning)
+                    : VoiceClientPreflight.ValidateForInstallReadOnly(scope.Paths, manifest.Version, gameRunning))
+                : VoiceClientPreflight.ValidateForRestore(scope.Paths, gameRunning);
             // CanProceedAfterConfirmation false blocks every kind, and BlockReason is shown to the
             // page.
             if (!check.CanProceedAfterConfirmation) throw new InvalidOperationException("语音原预检阻止：" + check.BlockReason);
@@ -470,7 +470,7 @@ namespace Bribetro.UI2Prototype
                             if (kind == "restore") RequireStable(scan, null);
                             else if (kind == "install") VoiceInstallSafety.RequireStableForInstall(Store(false), Journal(false));
                             Facts(input == null ? null : input.Manifest);
-                            VoiceClientCheckResult auth = Preflight(kind, input == null ? null : input.Manifest);
+                            VoiceClientCheckResult preflight = Preflight(kind, input == null ? null : input.Manifest);
                             RequireSelection(selected);
                             if (Fingerprint() != frozen) throw new InvalidOperationException("STALE_VOICE_STATE");
                             // install counts planned writes, restore counts projected entries, and
@@ -495,7 +495,7 @@ namespace Bribetro.UI2Prototype
                                 CheckGeneration = source.checkGeneration,
                                 Expires = DateTime.UtcNow.AddMinutes(2)
                             };
-                            lock (sync) state.warning = string.Join("；", auth.Warnings);
+                            lock (sync) state.warning = string.Join("；", preflight.Warnings);
                         }
                         lock (sync)
                         {
@@ -613,9 +613,9 @@ namespace Bribetro.UI2Prototype
                         // "a.wav:ab12|b.wav:cd34". A change in files, hashes or order fails the
                         // run.
                         DownloadSpec[] current = Plan(c.Input);
-                        string a = string.Join("|", current.Select(x => x.Label + ":" + x.ExpectedSha256));
-                        string b = string.Join("|", c.Writes.Select(x => x.Label + ":" + x.ExpectedSha256));
-                        if (a != b) throw new InvalidOperationException("VOICE_PLAN_CHANGED");
+                        string rebuiltPlan = string.Join("|", current.Select(x => x.Label + ":" + x.ExpectedSha256));
+                        string confirmedPlan = string.Join("|", c.Writes.Select(x => x.Label + ":" + x.ExpectedSha256));
+                        if (rebuiltPlan != confirmedPlan) throw new InvalidOperationException("VOICE_PLAN_CHANGED");
                         // Maps each label to its verified cache path, which is used as the
                         // transaction's source file.
                         foreach (DownloadSpec spec in c.Writes) sources[spec.Label] = new CachePathPolicy(scope.CacheRoot).Prepare(spec).FinalPath;
@@ -640,8 +640,7 @@ namespace Bribetro.UI2Prototype
                         {
                             scope.Validate(false);
                             Preflight("install", c.Input.Manifest, true);
-                            VoiceFileTransactionHooks hook = null;
-                            VoiceFileTransaction tx = new VoiceFileTransaction(Store(true), Journal(true), hook);
+                            VoiceFileTransaction tx = new VoiceFileTransaction(Store(true), Journal(true), null);
                             VoiceFileWriteResult result = tx.Write(new VoiceFileWriteSpec
                             {
                                 RelativePath = spec.Label, TargetBytes = spec.ExpectedBytes,
