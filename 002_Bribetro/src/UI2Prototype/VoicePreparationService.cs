@@ -75,10 +75,10 @@ internal sealed class VoicePreparationService : IDisposable {
     /// </summary>
     internal VoicePreparationService(string root, string localData, Func<InstallClientSelection> selection) : this(root, localData, selection, new HttpVoiceManifestV2Transport(),
         () => new HttpDownloadTransport(), VoiceManifestTrustAnchorV2.CreatePublicKey(), stateRoot: null, isolatedCache: null) { }
-    internal VoicePreparationService(string root, string localData, Func<InstallClientSelection> selection, IVoiceManifestV2Transport mt, Func<IDownloadTransport> dt,
+    internal VoicePreparationService(string root, string localData, Func<InstallClientSelection> selection, IVoiceManifestV2Transport manifestTransport, Func<IDownloadTransport> downloadTransport,
         VoiceManifestRsaPublicKey key, Func<string, string> stateRoot, string isolatedCache = null) {
         trust = new PrototypeVoiceTrust(localData, root, key);
-        manifestTransport = mt; transport = dt; selected = selection;
+        this.manifestTransport = manifestTransport; transport = downloadTransport; selected = selection;
         // The default recovery root is one folder per client, keyed by
         // VoiceRecoveryPaths.ClientKeyOf under localData.
         recoveryRoot = stateRoot ?? (client => Path.Combine(localData, "BRIBETRO", "LostArkManager", "voice", VoiceRecoveryPaths.ClientKeyOf(client)));
