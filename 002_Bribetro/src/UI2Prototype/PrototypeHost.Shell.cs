@@ -46,8 +46,8 @@ namespace Bribetro.UI2Prototype
             };
             // Same test as DownloadUiTest; in that mode downloads work under an evidence folder
             // inside root with a test transport factory.
-            var download = development && Environment.GetCommandLineArgs().Contains("--download-ui-test");
-            downloads = download
+            var downloadUiTest = development && Environment.GetCommandLineArgs().Contains("--download-ui-test");
+            downloads = downloadUiTest
                 ? new LocalizationDownloadService(System.IO.Path.Combine(root, "evidence", "u"),
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     new Bribetro.LostArkManager.FontUpdate.HttpFontUpdateManifestTransport(),
@@ -62,7 +62,7 @@ namespace Bribetro.UI2Prototype
             // Installs are enabled only outside demo, download UI test and voice sample contexts;
             // the selection delegate reads readOnlyState each time it is called, not once here.
             installs = new InstallOperations(root, sampleAppData, downloads,
-                delegate() { return SelectedInstallClient(); }, !DemoMode && !download && voiceSample == null);
+                delegate() { return SelectedInstallClient(); }, !DemoMode && !downloadUiTest && voiceSample == null);
             installs.Changed += OnInstallChanged;
             voice = voiceSample == null
                 ? new VoicePreparationService(root,
@@ -77,7 +77,7 @@ namespace Bribetro.UI2Prototype
             // Sample, demo, download test and sample install contexts get VoiceSampleOperations
             // built from the sample scope; only a real session uses ForReal with the chosen game
             // folder.
-            voiceInstalls = voiceSample != null || DemoMode || download || installs.SampleMode
+            voiceInstalls = voiceSample != null || DemoMode || downloadUiTest || installs.SampleMode
                 ? new VoiceSampleOperations(voiceSample, voice)
                 : VoiceSampleOperations.ForReal(root, voice, delegate(){ return SelectedInstallClient(); });
             voiceInstalls.Changed += OnVoiceInstallChanged;
