@@ -44,7 +44,7 @@ namespace Bribetro.UI2Prototype
         /// Dispose.
         /// </summary>
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "CreateFileW", SetLastError = true)]
-        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(string n,uint a,uint s,IntPtr security,uint mode,uint flags,IntPtr template);
+        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(string name,uint access,uint share,IntPtr security,uint mode,uint flags,IntPtr template);
         /// <summary>
         /// Parent folder of ClientRoot; it must sit directly inside the boundary's samples\voice
         /// folder.
@@ -228,7 +228,7 @@ namespace Bribetro.UI2Prototype
         /// </summary>
         sealed class NoNetwork:IDownloadTransport
         {
-            public DownloadResponse Open(DownloadSpec s,long o,string r,DownloadControl c)
+            public DownloadResponse Open(DownloadSpec spec,long resumeOffset,string ifRange,DownloadControl control)
             {throw new InvalidOperationException("隔离语音样本只复用已准备缓存，禁止联网下载");}
         }
         /// <summary>
