@@ -1,6 +1,6 @@
 /*
  * The multi-line side of SignedManifestHttpCore (its request and body helpers are in
- * FontUpdate/UI2PrototypeApp.cs): the ordered lines of a manifest (stable, then an optional
+ * FontUpdate/SignedFontUpdateManifestVerifier.cs): the ordered lines of a manifest (stable, then an optional
  * mirror), one bounded GET that returns status, Content-Type and body, and the fetch loop that
  * retries a line after short waits, moves to the next line when a line fails or rejects its
  * answer, and reports how each line fared. A busy server (HTTP 429 or 503) is retried and stays

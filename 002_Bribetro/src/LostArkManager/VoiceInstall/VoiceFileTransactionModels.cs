@@ -31,7 +31,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
     }
 
     /// <summary>
-    /// Deterministic fault injection for the WD-006 file transaction. Every hook is a
+    /// Deterministic fault injection for the file transaction. Every hook is a
     /// no-op by default so production behaviour is unchanged. A hook that throws
     /// simulates process termination at that exact ordering point.
     /// </summary>
