@@ -33,7 +33,7 @@ internal sealed class ProgramUpdateOperations:IDisposable
         // The rollback floor is the highest ordinal seen in the store, the baseline or a fixed
         // constant. For example, a store at 7 and a baseline at 9 both give the constant unless
         // one of them exceeds it.
-        long highest=Math.Max(Math.Max(store.HighestSeenOrdinal,baseline==null?0L:baseline.HighestSeenOrdinal),2026081900L);
+        long highest=Math.Max(Math.Max(store.HighestSeenOrdinal,baseline==null?0L:baseline.HighestSeenOrdinal),ManagerUpdateTrustAnchorV1.EmbeddedBaselineOrdinal);
         ManagerReleaseV1 candidate=SignedManagerManifestV1Verifier.Verify(bytes,key,now.Invoke(),highest);
         string ignored;
         ManagerReleaseV1 persisted=store.LoadVerified(key,now.Invoke(),highest,out ignored);
@@ -141,7 +141,7 @@ internal sealed class ProgramUpdateOperations:IDisposable
   private void RequireAccepted() {
     // The held release must match the verified one in the store by ordinal and payload hash, or
     // downloading and applying are refused.
-    string ignored;ManagerReleaseV1 persisted=store.LoadVerified(key,identity.UtcNow,Math.Max(store.HighestSeenOrdinal,2026081900L),out ignored);
+    string ignored;ManagerReleaseV1 persisted=store.LoadVerified(key,identity.UtcNow,Math.Max(store.HighestSeenOrdinal,ManagerUpdateTrustAnchorV1.EmbeddedBaselineOrdinal),out ignored);
     if(persisted==null||release==null||persisted.PayloadSha256!=release.PayloadSha256||persisted.Ordinal!=release.Ordinal)
       throw new InvalidOperationException("UPDATE_IDENTITY_CHANGED_OR_NOT_PERSISTED");
     RequireBaseline(persisted);

@@ -50,7 +50,7 @@ namespace Bribetro.UI2Prototype
                 var o = StrictJsonParser.ParseUtf8(ReadOnlyStateReader.ReadSmall(p, 4096), 4096) as Dictionary<string, object>;
                 if (o == null || o.Count != 4 || !o.ContainsKey("schemaVersion") || !o.ContainsKey("highestSeenOrdinal") || !o.ContainsKey("payloadSha256") || !o.ContainsKey("version")) throw new InvalidDataException("语音可信状态格式无效");
                 var schema = o["schemaVersion"] as JsonNumber; var ordinal = o["highestSeenOrdinal"] as JsonNumber; long value;
-                if (schema == null || schema.Raw != "1" || ordinal == null || !ordinal.IsInteger || !long.TryParse(ordinal.Raw, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value) || value < 2026081600L || !(o["version"] is string)) throw new InvalidDataException("语音可信序号无效");
+                if (schema == null || schema.Raw != "1" || ordinal == null || !ordinal.IsInteger || !long.TryParse(ordinal.Raw, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value) || value < VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal || !(o["version"] is string)) throw new InvalidDataException("语音可信序号无效");
                 string sha = o["payloadSha256"] as string; FontUpdateHashPolicy.ValidateSha256(sha, "voice-state.payloadSha256");
                 return new Seen { Ordinal = value, Sha = sha };
             }
@@ -67,11 +67,11 @@ namespace Bribetro.UI2Prototype
                 try
                 {
                     var file = Path.Combine(directory, "manifest.v2.envelope.json");
-                    byte[] envelope = ReadOnlyStateReader.ReadSmall(file, 2 * 1024 * 1024);
+                    byte[] envelope = ReadOnlyStateReader.ReadSmall(file, SignedVoiceManifestV2Verifier.MaximumEnvelopeBytes);
                     // Each envelope is verified with its own directory's state ordinal as the
                     // floor. If it has the same ordinal as that state but a different hash, this
                     // throws instead of skipping it.
-                    var manifest = SignedVoiceManifestV2Verifier.Verify(envelope, key, DateTimeOffset.UtcNow, Math.Max(2026081600L, state == null ? 0L : state.Ordinal));
+                    var manifest = SignedVoiceManifestV2Verifier.Verify(envelope, key, DateTimeOffset.UtcNow, Math.Max(VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal, state == null ? 0L : state.Ordinal));
                     if (state != null && manifest.Ordinal == state.Ordinal && manifest.PayloadSha256 != state.Sha) throw new InvalidDataException("本地同序号语音清单身份冲突");
                     result.Add(new Seen { Ordinal = manifest.Ordinal, Sha = manifest.PayloadSha256 });
                 }
@@ -89,7 +89,7 @@ namespace Bribetro.UI2Prototype
             var evidence = Evidence();
             // The floor is the highest ordinal in the evidence and is never below the fixed
             // minimum. With no records at all, it is the minimum itself.
-            long floor = evidence.Select(x => x.Ordinal).Concat(new long[] { 2026081600L }).Max();
+            long floor = evidence.Select(x => x.Ordinal).Concat(new long[] { VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal }).Max();
             var manifest = SignedVoiceManifestV2Verifier.Verify(envelope, key, DateTimeOffset.UtcNow, floor);
             if (evidence.Any(x => x.Ordinal == manifest.Ordinal && x.Sha != manifest.PayloadSha256)) throw new InvalidDataException("同序号语音清单身份不一致");
             return manifest;
@@ -103,24 +103,24 @@ namespace Bribetro.UI2Prototype
             if (!new VoiceManifestV2Store(local).Save(envelope, manifest)) throw new IOException("无法保存应用语音可信状态");
             // Reading back and verifying again catches a save that stored something other than the
             // accepted envelope. By now the saved copy is itself part of the evidence.
-            var saved = Verify(ReadOnlyStateReader.ReadSmall(Path.Combine(local, "manifest.v2.envelope.json"), 2 * 1024 * 1024));
+            var saved = Verify(ReadOnlyStateReader.ReadSmall(Path.Combine(local, "manifest.v2.envelope.json"), SignedVoiceManifestV2Verifier.MaximumEnvelopeBytes));
             if (saved.PayloadSha256 != manifest.PayloadSha256) throw new IOException("语音清单保存后复核失败");
             return manifest;
         }
         internal VoiceManifestV2 ReadEffectiveManifest()
         {
             var evidence = Evidence();
-            long floor = evidence.Select(x => x.Ordinal).Concat(new long[] { 2026081600L }).Max();
+            long floor = evidence.Select(x => x.Ordinal).Concat(new long[] { VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal }).Max();
             // The prototype directory is tried first. The first verification uses only the fixed
             // minimum, so an older envelope is skipped instead of throwing. Only one at or above
             // the evidence floor is fully verified and returned.
             foreach (var directory in new[] { local, formal })
             {
                 byte[] envelope;
-                try { envelope = ReadOnlyStateReader.ReadSmall(Path.Combine(directory, "manifest.v2.envelope.json"), 2 * 1024 * 1024); }
+                try { envelope = ReadOnlyStateReader.ReadSmall(Path.Combine(directory, "manifest.v2.envelope.json"), SignedVoiceManifestV2Verifier.MaximumEnvelopeBytes); }
                 catch (FileNotFoundException) { continue; }
                 catch (DirectoryNotFoundException) { continue; }
-                var parsed = SignedVoiceManifestV2Verifier.Verify(envelope, key, DateTimeOffset.UtcNow, 2026081600L);
+                var parsed = SignedVoiceManifestV2Verifier.Verify(envelope, key, DateTimeOffset.UtcNow, VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal);
                 if (parsed.Ordinal >= floor) return Verify(envelope);
             }
             throw new InvalidDataException("没有达到已验证序号的有效语音清单；不会回退到历史清单。");

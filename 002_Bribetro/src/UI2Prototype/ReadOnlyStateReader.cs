@@ -400,7 +400,7 @@ sealed class ReadOnlyStateReader {
         if (effectiveVoiceManifest != null) return effectiveVoiceManifest();
         string dir = Path.Combine(StateRoot, "voice-update");
         // Floor used when no state file exists; a state file may raise it but never lower it.
-        long highest = 2026081600L;
+        long highest = Bribetro.LostArkManager.VoiceUpdate.VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal;
         string payload = null;
         string statePath = Path.Combine(dir, "state.v2.json");
         // Only a missing state file or folder is ignored, and any other failure in this block
@@ -443,7 +443,8 @@ sealed class ReadOnlyStateReader {
         var manifest = Bribetro.LostArkManager.VoiceInstall
             .SignedVoiceManifestV2Verifier.Verify(
             ReadSmall(Path.Combine(dir, "manifest.v2.envelope.json"),
-                2097152),
+                Bribetro.LostArkManager.VoiceInstall
+                .SignedVoiceManifestV2Verifier.MaximumEnvelopeBytes),
             Bribetro.LostArkManager.VoiceUpdate
                 .VoiceManifestTrustAnchorV2.CreatePublicKey(),
             DateTimeOffset.UtcNow, highest);

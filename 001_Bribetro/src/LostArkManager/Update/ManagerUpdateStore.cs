@@ -306,7 +306,7 @@ namespace Bribetro.LostArkManager.Update
             DateTimeOffset now = utcNow();
             // The floor is the larger of a fixed built-in ordinal and the stored one. With no
             // state file (stored 0), the built-in value applies.
-            long floor = Math.Max(2026081900L, store.HighestSeenOrdinal);
+            long floor = Math.Max(ManagerUpdateTrustAnchorV1.EmbeddedBaselineOrdinal, store.HighestSeenOrdinal);
 
             if (transport != null)
             {

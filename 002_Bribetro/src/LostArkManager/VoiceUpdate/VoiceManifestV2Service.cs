@@ -75,7 +75,7 @@ namespace Bribetro.LostArkManager.VoiceUpdate {
             // The floor is the larger of the built-in constant and the stored highest ordinal.
             // With no state file the stored value is 0, so the constant wins.
             long minimumOrdinal = Math.Max(
-                2026081600L, store.HighestSeenOrdinal);
+                VoiceManifestTrustAnchorV2.EmbeddedBaselineOrdinal, store.HighestSeenOrdinal);
 
             byte[] envelope = null;
             if (transport != null) {
