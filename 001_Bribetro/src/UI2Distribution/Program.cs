@@ -153,7 +153,7 @@ namespace Bribetro.UI2Distribution
                     // A null result means another instance holds the named mutex. The "Local\\"
                     // prefix limits it to the current session.
                     SingleInstance instance = SingleInstance.TryAcquire(
-                        "Local\\BRIBETRO.LostArkManager.UI2.Instance",
+                        SingleInstance.Name,
                         SingleInstance.Wait,
                         SingleInstance.OtherWindowShown);
                     try

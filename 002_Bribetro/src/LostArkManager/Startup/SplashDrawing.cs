@@ -62,7 +62,7 @@ namespace Bribetro.LostArkManager.Startup
             g.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
         }
         internal static void Box(Graphics g,RectangleF r,Color fill){using(var b=new SolidBrush(fill))g.FillRectangle(b,r);}
-        internal static void Line(Graphics g,float x,float y,float xx,float yy,Color color,float width){using(var p=new Pen(color,width))g.DrawLine(p,x,y,xx,yy);}
+        internal static void Line(Graphics g,float x1,float y1,float x2,float y2,Color color,float width){using(var p=new Pen(color,width))g.DrawLine(p,x1,y1,x2,y2);}
         /// <summary>
         /// Measures with GenericTypographic, so no padding is added. It always uses the plain face,
         /// so its result matches Text only when display is false. The 9999 width is a layout limit
