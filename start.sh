@@ -5,7 +5,7 @@
 # run stubs/WebView2/drive.py within 15 s of the start, or the host shows its failure surface.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 001_Bribetro/src/UI2Distribution/UI2Distribution.csproj -nologo -v q
+dotnet build src/UI2Distribution/UI2Distribution.csproj -nologo -v q
 . build/mono-env.sh
 export XDG_DATA_HOME="${XDG_DATA_HOME:-$PWD/.run/data}"
 mkdir -p "$XDG_DATA_HOME"
@@ -14,4 +14,4 @@ export WEBVIEW2_STANDIN_PORT="${WEBVIEW2_STANDIN_PORT:-18444}"
 # the restarted version) keep; the display lives until that group is empty.
 exec xvfb-run -a bash -c 'setsid mono "$0" "$@" & launcher=$!; wait $launcher; code=$?
 while kill -0 -- -$launcher 2>/dev/null; do sleep 1; done; exit $code' \
-    "001_Bribetro/src/UI2Distribution/bin/Debug/BRIBETRO LOST ARK Manager.exe" "$@"
+    "src/UI2Distribution/bin/Debug/BRIBETRO LOST ARK Manager.exe" "$@"

@@ -154,7 +154,7 @@ namespace Bribetro.Tests
         }
         internal static string Exe
         {
-            get { return System.IO.Path.Combine(RepoRoot, "001_Bribetro", "src", "UI2Distribution", "bin", "Debug", "BRIBETRO LOST ARK Manager.exe"); }
+            get { return System.IO.Path.Combine(RepoRoot, "src", "UI2Distribution", "bin", "Debug", "BRIBETRO LOST ARK Manager.exe"); }
         }
         /// <summary>Runs an exe under Mono with LocalApplicationData moved to dataHome; returns the exit code.</summary>
         internal static int Run(string exe, string arguments, string dataHome, TimeSpan limit, out string stderr)
