@@ -75,11 +75,15 @@ namespace Bribetro.UI2Distribution
                     .RequireNoReparseAncestors(paths.UpdateRoot,
                                                "candidate update root", null);
                 // The ticket is optional. It is checked only when present, so a missing ticket is
-                // not an error here.
+                // not an error here, nor is one that the helper removes during the check.
                 if (File.Exists(paths.TicketPath))
-                    Bribetro.LostArkManager.Update.SelfUpdatePathSafety
-                        .RequireSafeRegularFile(paths.TicketPath,
-                                                "candidate update ticket", null);
+                    try
+                    {
+                        Bribetro.LostArkManager.Update.SelfUpdatePathSafety
+                            .RequireSafeRegularFile(paths.TicketPath,
+                                                    "candidate update ticket", null);
+                    }
+                    catch (FileNotFoundException) when (!File.Exists(paths.TicketPath)) { }
 
                 // ValidateArguments has already passed, so one argument can only mean
                 // "--apply-update". This is the update helper's path.
